@@ -1,0 +1,28 @@
+using System.Runtime.CompilerServices;
+
+namespace basictranscription_csharp.Tests;
+
+/// <summary>
+/// Points HOME and the XDG folders at a fresh temporary folder before any static of the app is
+/// touched, so no test reads or writes the real user's settings, notes or sessions.
+/// </summary>
+internal static class TestHome
+{
+    public static readonly string Root = Path.Combine(Path.GetTempPath(), "bt-tests-" + Guid.NewGuid().ToString("N"));
+
+    [ModuleInitializer]
+    internal static void Init()
+    {
+        Directory.CreateDirectory(Root);
+        Environment.SetEnvironmentVariable("HOME", Root);
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, ".config"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, ".local", "share"));
+        Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Root, ".cache"));
+        Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Root, "Documents"));
+        Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "Desktop"));
+    }
+}
+
+/// <summary>The app keeps its state in statics, so every test class shares this one collection.</summary>
+[CollectionDefinition("App", DisableParallelization = true)]
+public class AppCollection { }
