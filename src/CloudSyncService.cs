@@ -258,6 +258,37 @@ public static class CloudSyncService
         lock (Gate) return _remote.Values.ToList();
     }
 
+    /// <summary>List rows for the other computers' notes. Each opens from its cache path like a
+    /// local note; its badge names the computer it came from.</summary>
+    public static IEnumerable<EditorItem> BuildRemoteItems(string thisComputerId)
+    {
+        var items = new List<EditorItem>();
+        foreach (var row in GetRemoteNotes())
+        {
+            if (row.ComputerId == thisComputerId || row.DeletedAt.HasValue) continue;
+            var plain = NoteTextIndex.GetRemote(row.ComputerId, row.NoteKey)?.Plain ?? "";
+            items.Add(new EditorItem
+            {
+                Icon = "📝",
+                DisplayName = row.NoteKey,
+                TranscriptPath = CachePathFor(row.ComputerId, row.NoteKey),
+                Date = (row.UpdatedAt ?? row.CreatedAt)?.LocalDateTime.ToString("MM/dd HH:mm") ?? "",
+                CreatedAt = row.CreatedAt?.LocalDateTime ?? DateTime.MinValue,
+                TranscriptPreview = Utilities.PreviewOf(plain, ConfigManager.PreviewChars),
+                Characters = row.Content?.Length ?? 0,
+                Words = Utilities.WordsIn(plain),
+                IsRemote = true,
+                OriginComputer = row.ComputerName ?? "",
+                OriginComputerId = row.ComputerId,
+                NoteKey = row.NoteKey,
+                ComputerBadge = row.ComputerName ?? "",
+                IsPinned = row.Pinned || row.HyperPinned,
+                IsHyperPinned = row.HyperPinned,
+            });
+        }
+        return items;
+    }
+
     public static bool TryGetRemoteContent(string computerId, string noteKey, out string content, out bool isRtf)
     {
         lock (Gate)

@@ -70,6 +70,10 @@ namespace basictranscription_csharp
         public static bool MonkSyncEnabled { get; set; } = true;
         public static string SettingsUpdatedAt { get; set; } = "";     // timestamp of our last-known settings
         public static bool ShowAllComputers { get; set; } = true;      // History filter: true = all PCs, false = this computer only
+        /// <summary>
+        /// Characters of note text a list row shows, the same cut a save applies to its row.
+        /// </summary>
+        public static int PreviewChars { get; } = 200;
 
         /// <summary>
         /// Load sets this to false as soon as the file exists; a FirstRun key later in the file

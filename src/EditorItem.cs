@@ -24,6 +24,15 @@ namespace basictranscription_csharp
         public string OriginComputerId { get; set; } = "";
         /// <summary>Note key (filename stem) — the stable half of the synced identity.</summary>
         public string NoteKey { get; set; } = "";
+        /// <summary>Name of the machine that wrote the note; OriginComputerId is its id.</summary>
+        public string OriginComputer { get; set; } = "";
+
+        // Set once when the list is loaded: the row's glyph, name, last-write time and size.
+        public string Icon { get; set; } = "";
+        public string DisplayName { get; set; } = "";
+        public string Date { get; set; } = "";
+        public long Characters { get; set; }
+        public int Words { get; set; }
 
         public string FilePath { get => _filePath; set { _filePath = value; OnPropertyChanged(); } }
         public string TranscriptPath { get => _transcriptPath; set { _transcriptPath = value; OnPropertyChanged(); } }

@@ -39,7 +39,7 @@ namespace basictranscription_csharp
         private int _currentMatch = -1;
 
         private ObservableCollection<EditorItem> items = new ObservableCollection<EditorItem>();
-        private readonly Queue<(EditorItem, string, byte[], string)> _pendingWrites = new Queue<(EditorItem, string, byte[], string)>();
+        private readonly Queue<(EditorItem item, string targetPath, byte[] rtf, string plain)> _pendingWrites = new Queue<(EditorItem item, string targetPath, byte[] rtf, string plain)>();
         private string _openNoteContentHash = "";
 
         public MainWindow()

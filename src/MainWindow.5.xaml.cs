@@ -549,7 +549,7 @@ namespace basictranscription_csharp
             // Drop out of rename before leaving — otherwise the TextBox sitting on
             // this row follows whatever is rendered here next, and shows the old
             // name in it.
-            CommitRename(notify: false);
+            CommitRename(cancel: false);
             // Any armed delete confirmation and the current caret position are settled before the
             // note changes.
             CancelDeleteConfirm();
@@ -952,6 +952,63 @@ namespace basictranscription_csharp
                 }
             }
             catch { /* Ignore if layout is calculating */ }
+        }
+
+        private void OnEditorSelectionChanged()
+        {
+            UpdateCaretIndexIndicator();
+            if (!_formatBarWanted) return;
+            // A collapsed selection has nothing left to format.
+            if (EditorTextBox.Selection.IsEmpty) HideSelectionToolbar();
+            else PositionSelectionToolbar();
+        }
+
+        #endregion
+
+        #region Floating Selection Toolbar
+
+        // Shown after a mouse selection, just above it (below when there is no room); it follows
+        // the selection on scroll and layout refreshes until hidden.
+        private void ShowSelectionToolbar()
+        {
+            if (PageIsCovered || _renamingPill != null || EditorTextBox.Selection.IsEmpty) return;
+            _formatBarWanted = true;
+            PositionSelectionToolbar();
+        }
+
+        private void HideSelectionToolbar()
+        {
+            _formatBarWanted = false;
+            SelectionToolbar.Visibility = Visibility.Collapsed;
+        }
+
+        private void PositionSelectionToolbar()
+        {
+            if (!_formatBarWanted) return;
+            Rect rect;
+            try { rect = EditorTextBox.Selection.Start.GetCharacterRect(LogicalDirection.Forward); }
+            catch { return; }
+            // A selection scrolled out of view hides the bar until it comes back.
+            if (rect.IsEmpty || rect.Bottom < 0 || rect.Top > EditorTextBox.ActualHeight)
+            {
+                SelectionToolbar.Visibility = Visibility.Collapsed;
+                return;
+            }
+            UpdateFloatingToolbarState();
+            SelectionToolbar.Visibility = Visibility.Visible;
+            SelectionToolbar.UpdateLayout();
+            double top = rect.Top - SelectionToolbar.ActualHeight - 8;
+            if (top < 0) top = rect.Bottom + 8;
+            double left = Math.Clamp(rect.Left, 0, Math.Max(0, EditorTextBox.ActualWidth - SelectionToolbar.ActualWidth));
+            SelectionToolbar.Margin = new Thickness(left, top, 0, 0);
+        }
+
+        private void UpdateFloatingToolbarState()
+        {
+            FloatBoldBtn.Foreground = IsInlineActive(TextElement.FontWeightProperty, FontWeights.Bold) ? _styleActiveBrush : FloatIdleBrush;
+            FloatItalicBtn.Foreground = IsInlineActive(TextElement.FontStyleProperty, FontStyles.Italic) ? _styleActiveBrush : FloatIdleBrush;
+            FloatUnderlineBtn.Foreground = IsUnderlineActive() ? _styleActiveBrush : FloatIdleBrush;
+            FloatHighlightBtn.Foreground = IsSelectionHighlighted() ? _styleActiveBrush : FloatIdleBrush;
         }
 
         #endregion

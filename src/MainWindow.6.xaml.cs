@@ -416,6 +416,54 @@ namespace basictranscription_csharp
                                    DispatcherPriority.Input);
         }
 
+        // ── Links ────────────────────────────────────────────────────────────
+
+        // A plain left click on a link opens it; the press is remembered so a drag that starts
+        // on a link stays a selection.
+        private void TrackLinkMouseDown(MouseButtonEventArgs e)
+        {
+            _mouseDownLink = null;
+            if (e.ChangedButton != MouseButton.Left || e.ClickCount != 1) return;
+            _mouseDownPoint = e.GetPosition(EditorTextBox);
+            _mouseDownLink = DocLinks.HyperlinkAt(EditorTextBox.GetPositionFromPoint(_mouseDownPoint, false));
+        }
+
+        private bool TryOpenClickedLink(MouseButtonEventArgs e)
+        {
+            var link = _mouseDownLink;
+            _mouseDownLink = null;
+            if (link == null || !EditorTextBox.Selection.IsEmpty) return false;
+            Point up = e.GetPosition(EditorTextBox);
+            if (Math.Abs(up.X - _mouseDownPoint.X) > SystemParameters.MinimumHorizontalDragDistance ||
+                Math.Abs(up.Y - _mouseDownPoint.Y) > SystemParameters.MinimumVerticalDragDistance)
+                return false;
+            // Released over the same link it was pressed on.
+            if (!ReferenceEquals(DocLinks.HyperlinkAt(EditorTextBox.GetPositionFromPoint(up, false)), link)) return false;
+            return DocLinks.Open(link);
+        }
+
+        private bool LinkifyCurrentPage()
+        {
+            EditorTextBox.BeginChange();
+            try { return DocLinks.Linkify(NoteBlocks.AllParagraphs(CurrentPage.Blocks)); }
+            catch { return false; }
+            finally { EditorTextBox.EndChange(); }
+        }
+
+        // After Space the URL just typed is in the caret's paragraph; after Enter it is in the one
+        // before.
+        private void LinkifyCaretParagraph()
+        {
+            var para = EditorTextBox.CaretPosition?.Paragraph;
+            if (para == null) return;
+            var paras = new List<Paragraph> { para };
+            if (para.PreviousBlock is Paragraph before) paras.Add(before);
+            EditorTextBox.BeginChange();
+            try { DocLinks.Linkify(paras); }
+            catch { }
+            finally { EditorTextBox.EndChange(); }
+        }
+
         // ── Target-app interop ───────────────────────────────────────────────
 
         public void EnableInactiveSelectionHighlight()

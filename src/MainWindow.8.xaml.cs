@@ -78,10 +78,11 @@ public partial class MainWindow : Window
         "basictranscription_crash.log");
 
     /// <summary>
-    /// Walks the page depth-first: each block is listed before its nested blocks, and origin.order
+    /// Walks the page depth-first: each block is listed before its nested blocks, and order
     /// keeps rising across every level, giving one running order for the whole note.
     /// </summary>
-    private static void pk(FlowDocument page, int[] index, string[] titles, ref fh listing, ref fi origin)
+    private static void CollectLiveRows(FlowDocument page, int[] index, string[] titles, EditorItem note, string key,
+        string label, DateTime modified, List<BlockRow> rows, ref int order)
     {
         // One row per block pill anywhere in the page, numbered in order.
         int ord = 0;
@@ -97,20 +98,20 @@ public partial class MainWindow : Window
             // accepted at this level, so siblings get 0, 1, 2 in page order.
             int[] childIndex = [.. index, ord++];
             string[] childTitles = [.. titles, title];
-            listing.rows.Add(new BlockRow
+            rows.Add(new BlockRow
             {
-                Note = listing.note,
-                NoteKey = origin.key,
+                Note = note,
+                NoteKey = key,
                 IndexPath = childIndex,
                 TitlePath = childTitles,
-                NoteLabel = origin.label,
-                Modified = origin.modified,
+                NoteLabel = label,
+                Modified = modified,
                 Lines = NoteBlocks.AllParagraphs(sp.Doc.Blocks).Count(p => NoteBlocks.TextOf(p).Trim().Length > 0),
                 Blocks = NoteBlocks.EnumeratePills(sp.Doc.Blocks).Count(),
-                Order = origin.order++
+                Order = order++
             });
             // Nested blocks must be listed too.
-            pk(sp.Doc, childIndex, childTitles, ref listing, ref origin);
+            CollectLiveRows(sp.Doc, childIndex, childTitles, note, key, label, modified, rows, ref order);
         }
     }
 

@@ -603,6 +603,29 @@ public partial class MainWindow
         menu.IsOpen = true;
     }
 
+    /// <summary>A pill menu entry; the shortcut only shows as a hint, the editor keys do the work.</summary>
+    private static MenuItem PillMenuItem(string header, string shortcut, Action action)
+    {
+        var item = new MenuItem { Header = header, InputGestureText = shortcut };
+        item.Click += (_, _) => action();
+        return item;
+    }
+
+    // The menu does what Ctrl+C, Ctrl+X and Del do on a selected pill.
+    private void CopyPillBlocks(BlockUIContainer[] pills) => CopyBlocksToClipboard(pills);
+
+    private void CutPillBlocks(BlockUIContainer[] pills)
+    {
+        if (!CopyBlocksToClipboard(pills)) return;
+        foreach (var pill in pills) DeletePill(pill);
+    }
+
+    private void DeletePillsConfirmed(BlockUIContainer[] pills)
+    {
+        if (!ConfirmBlockDelete(pills.Select(TitleOf).ToList())) return;
+        foreach (var pill in pills) DeletePill(pill);
+    }
+
     /// <summary>
     /// First press asks, a second press of the same key deletes. The prompt
     /// rides the overlay's confirm chip; it silently goes away after a few

@@ -64,15 +64,13 @@ namespace basictranscription_csharp
         Point _mouseDownPoint;
         Hyperlink _mouseDownLink;
 
-        private sealed record PageFrame(long BlockId, SubPage Sub, FlowDocument Parent, BlockUIContainer Pill, double FromScroll);
-
         // Search results are only materialised up to this cap.
         const int MaxPageMatches = 1500;
         int _matchesInBlocks;            // how many items in the open note live inside collapsed pill content
 
         // --- Search ----------------------------------------------------
         DispatcherTimer _searchDebounce;
-        HashSet<string> _listMatchKeys = new(StringComparer.Ordinal);   // per-line note matches (the directory list), by stable line identity
+        HashSet<string>? _listMatchKeys;   // per-line note matches (the directory list), by stable line identity; null = no filter
         long _listSearchGen = 0;
 
         DispatcherTimer saveTimer;
@@ -122,6 +120,8 @@ namespace basictranscription_csharp
         string _rootDocOwner;
 
         bool IsBlocksPanelOpen => BlocksPanel.Visibility == Visibility.Visible;
+
+        bool IsSearchOpen => SearchBar.Visibility == Visibility.Visible;
 
         bool PageIsCovered => IsBlocksPanelOpen;
 

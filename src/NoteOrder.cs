@@ -85,6 +85,25 @@ public static class NoteOrder
         return new(_ranks, StringComparer.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// The list's order: ranked notes first, by rank; then the rest, pinned before unpinned and
+    /// newest first within each. A note's time is its file's last write (cloud copies carry the
+    /// original's), or its CreatedAt while it has no file here.
+    /// </summary>
+    public static IEnumerable<EditorItem> Apply(List<EditorItem> items, Dictionary<string, double> manualOrder)
+    {
+        return items
+            .Select(item => (item,
+                rank: manualOrder.TryGetValue(Key(item.OriginComputerId, item.NoteKey), out var r) ? r : (double?)null,
+                time: File.Exists(item.TranscriptPath) ? File.GetLastWriteTime(item.TranscriptPath) : item.CreatedAt))
+            .OrderBy(x => x.rank == null)
+            .ThenBy(x => x.rank ?? 0)
+            .ThenByDescending(x => x.item.IsPinned)
+            .ThenByDescending(x => x.time)
+            .Select(x => x.item)
+            .ToList();
+    }
+
     /// <summary>Drop a note's rank from the ordering file.</summary>
     public static void Forget(string computerId, string noteKey)
     {

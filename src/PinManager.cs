@@ -182,6 +182,16 @@ public static class PinManager
         return paths;
     }
 
+    /// <summary>
+    /// Note keys (file stems) of the hyper-pinned notes in the save folder, matched the way
+    /// note keys are compared elsewhere: ignoring case.
+    /// </summary>
+    public static HashSet<string> HyperPinnedNotes =>
+        GetHyperPinnedTxtPaths().Select(p => Path.GetFileNameWithoutExtension(p)).ToHashSet(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>The list-row pin is the plain <c>.pinned</c> marker.</summary>
+    public static bool IsNoteSidebarPinned(string? txtPath) => IsPinned(txtPath);
+
     // ==================== HEAT / SORT-RECENCY SIGNAL ====================
 
     /// <summary>

@@ -75,6 +75,14 @@ internal static class Utilities
         return bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / 1048576.0:F1} MB";
     }
 
+    /// <summary>A list row's preview: the first previewChars characters, with "..." when the text
+    /// is longer (the same cut a save applies to its row).</summary>
+    public static string PreviewOf(string plain, int previewChars)
+        => plain.Length > previewChars ? plain.Substring(0, previewChars) + "..." : plain;
+
+    public static int WordsIn(string plain)
+        => plain.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Length;
+
     /// <summary>
     /// Reads a file even while another process has it open for writing (e.g. a recorder
     /// flushing a large video). Opens with FileShare.ReadWrite|Delete instead of the
