@@ -121,7 +121,7 @@ public static class MonkAuth
         try
         {
             var redirect = Uri.EscapeDataString("https://basictranscription.example/confirmed.html");
-            var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/auth/v1/resend?redirect_to={redirect}");
+            var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseRest.Url}/auth/v1/resend?redirect_to={redirect}");
             req.Headers.Add("apikey", AnonKey);
             req.Content = new StringContent(JsonSerializer.Serialize(new { type = "signup", email }), Encoding.UTF8, "application/json");
             using var _ = await SupabaseRest.Http.SendAsync(req);
@@ -183,7 +183,7 @@ public static class MonkAuth
                     // scope=local revokes the refresh token server-side;
                     // the bearer header only needs the access token's value.
                     var req = new HttpRequestMessage(HttpMethod.Post,
-                        $"{SupabaseUrl}/auth/v1/logout?scope=local");
+                        $"{SupabaseRest.Url}/auth/v1/logout?scope=local");
                     req.Headers.Add("apikey", AnonKey);
                     req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
                     using var _ = await SupabaseRest.Http.SendAsync(req);
@@ -284,7 +284,7 @@ public static class MonkAuth
 
     static async Task<JsonDocument> AuthPostAsync(string grantType, string json)
     {
-        var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseUrl}/auth/v1/token?grant_type={grantType}");
+        var req = new HttpRequestMessage(HttpMethod.Post, $"{SupabaseRest.Url}/auth/v1/token?grant_type={grantType}");
         req.Headers.Add("apikey", AnonKey);
         req.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
