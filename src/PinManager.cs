@@ -270,7 +270,7 @@ public static class PinManager
     }
 
     /// <summary>Reads a saved window geometry, or null if none is stored for this transcription.</summary>
-    public static (double Left, double Top, double Width, double Height)? GetLayout(string txtPath)
+    public static (double X, double Y, double W, double H)? GetLayout(string txtPath)
     {
         try
         {
