@@ -9,6 +9,9 @@ namespace basictranscription_csharp
     public class LLMService : ILLMService
     {
         private static readonly HttpClient httpClient = new HttpClient();
+        internal static string OpenAIUrl { get; set; } = "https://api.openai.com/v1/chat/completions";
+        internal static string GeminiUrl { get; set; } =
+            "https://generativelanguage.googleapis.com/v1beta/models/gemini-2.0-flash:generateContent";
 
         public async Task<string> ProcessPromptAsync(string text, string prompt)
         {
@@ -59,7 +62,7 @@ namespace basictranscription_csharp
             };
 
             var content = new StringContent(JsonSerializer.Serialize(requestObj), Encoding.UTF8, "application/json");
-            var request = new HttpRequestMessage(HttpMethod.Post, "https://api.openai.com/v1/chat/completions");
+            var request = new HttpRequestMessage(HttpMethod.Post, OpenAIUrl);
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", apiKey);
             request.Content = content;
 
@@ -109,7 +112,7 @@ namespace basictranscription_csharp
 
             var content = new StringContent(JsonSerializer.Serialize(requestObj), Encoding.UTF8, "application/json");
             // This API takes the key in the query string, not in a header.
-            var url = $"https://generativelanguage.googleapis.com/v1beta/models/gemini-2.0-flash:generateContent?key={apiKey}";
+            var url = $"{GeminiUrl}?key={apiKey}";
             
             var response = await httpClient.PostAsync(url, content);
             var responseBody = await response.Content.ReadAsStringAsync();

@@ -228,7 +228,7 @@ public class VideoFolderWatcherService : IDisposable
             var service = new FileTranscriptionService();
             // Uses the local Whisper model.
             string rawTranscript = await service.TranscribeFileAsync(
-                videoPath, progress: null, whisperService: new LocalWhisperTranscriptionService())
+                videoPath, onProgress: null, service: new LocalWhisperTranscriptionService())
                 .WaitAsync(cts.Token);
 
             if (string.IsNullOrWhiteSpace(rawTranscript))
