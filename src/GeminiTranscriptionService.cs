@@ -77,7 +77,7 @@ namespace basictranscription_csharp
             if (languages.Length > 0) sb.Append(" The speech is in ").Append(string.Join(" or ", languages.Select(Utilities.LanguageName))).Append('.');
             if (WordFixes.Hint(400) is { } words) sb.Append(" Words the speaker uses: ").Append(words).Append('.');
             var before = previousText?.Trim() ?? "";
-            if (before.Length > 600) before = before[^600..];
+            if (before.Length > 400) before = before[^400..];
             if (before.Length > 0) sb.Append(" It continues: \"").Append(before).Append('"');
             return sb.ToString();
         }

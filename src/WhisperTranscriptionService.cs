@@ -65,7 +65,7 @@ namespace basictranscription_csharp
             // The model reads only the end of a long prompt, so the words go first and only the
             // last part of the earlier text follows them.
             var before = previousText?.Trim() ?? "";
-            if (before.Length > 600) before = before[^600..];
+            if (before.Length > 400) before = before[^400..];
             var prompt = string.Join(" ", new[] { WordFixes.Hint(400), before }
                 .Where(p => !string.IsNullOrEmpty(p)));
             return prompt.Length == 0 ? null : prompt;
