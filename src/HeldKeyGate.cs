@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using System.Windows.Threading;
 
 namespace basictranscription_csharp
@@ -18,9 +17,6 @@ namespace basictranscription_csharp
         private readonly DispatcherTimer _poll;
         private int _upStreak;
 
-        [DllImport("user32.dll")]
-        private static extern short GetAsyncKeyState(int vKey);
-
         /// <summary>
         /// The key is read through a delegate on every poll, so a rebound hotkey takes effect
         /// without recreating the gate.
@@ -32,7 +28,7 @@ namespace basictranscription_csharp
             _poll.Tick += delegate
             {
                 // Bit 0x8000 is set while the key is physically down.
-                bool down = (GetAsyncKeyState(_virtualKey()) & 0x8000) != 0;
+                bool down = (Win32.GetAsyncKeyState(_virtualKey()) & 0x8000) != 0;
                 _upStreak = down ? 0 : _upStreak + 1;
                 // The streak must be consecutive: any down reading resets it, so one brief lift
                 // during auto-repeat does not reopen the gate.

@@ -28,6 +28,7 @@ namespace basictranscription_csharp
         private bool _userInteracted;
         private bool _isClosing;
         private bool _confirmingDelete;
+        private bool _deleted; // set once the note is trashed, so closing writes neither it nor its layout back
 
         private DispatcherTimer _deleteConfirmResetTimer;
 
@@ -99,6 +100,7 @@ namespace basictranscription_csharp
                 _isClosing = true;
                 _layoutTimer.Stop();
                 _saveTimer.Stop();
+                if (_deleted) return;
                 SaveNow();
                 PersistLayoutNow();
             };
@@ -240,9 +242,10 @@ namespace basictranscription_csharp
                 return;
             }
 
-            // Deletion stops all timers and does not save, so the Closing handler's save is the
-            // only write that can follow.
+            // Deletion stops all timers and does not save; _deleted keeps the Closing handler
+            // from saving too, which would write the trashed note and its layout back.
             _isClosing = true;
+            _deleted = true;
             _layoutTimer.Stop();
             _saveTimer.Stop();
             _savedDimTimer.Stop();

@@ -242,7 +242,7 @@ public partial class OBSTutorialWindow : Window
 
         try
         {
-            _audioStream = new Mp3FileReader(file);
+            _audioStream = new Mp3FileReaderBase(file, wf => new AcmMp3FrameDecompressor(wf));
             _waveOut     = new WaveOutEvent();
             _waveOut.Init(_audioStream);
             _waveOut.Play();
@@ -271,7 +271,7 @@ public partial class OBSTutorialWindow : Window
         {
             // The anonymous object's property names become the JSON field names, so they must keep
             // their snake_case spelling, such as response_format. The speed of 0.95 makes the
-            // narration slightly slower than normal. The mp3 format has to match the Mp3FileReader
+            // narration slightly slower than normal. The mp3 format has to match the Mp3FileReaderBase
             // used for playback.
             byte[] body = JsonSerializer.SerializeToUtf8Bytes(new
             {

@@ -23,16 +23,7 @@ namespace basictranscription_csharp
         private System.Windows.Shapes.Rectangle[]? _bars;
         private static readonly Random _barRng = new Random();
 
-        // Focus-stealing prevention - don't steal focus from target app
-        [DllImport("user32.dll")]
-        static extern int GetWindowLong(IntPtr hWnd, int nIndex);
-        
-        [DllImport("user32.dll")]
-        static extern int SetWindowLong(IntPtr hWnd, int nIndex, int dwNewLong);
-        
-        const int GWL_EXSTYLE = -20;
-        const int WS_EX_NOACTIVATE = 0x08000000;
-        const int WS_EX_TOOLWINDOW = 0x00000080;
+        // Focus-stealing prevention - don't steal focus from target app (Win32.MakeNoActivateToolWindow)
         static readonly IntPtr HWND_TOPMOST = new IntPtr(-1);
         const uint SWP_NOMOVE = 0x0002;
         const uint SWP_NOSIZE = 0x0001;
@@ -63,9 +54,7 @@ namespace basictranscription_csharp
             // Prevent focus stealing before window is shown
             SourceInitialized += (s, e) =>
             {
-                var helper = new WindowInteropHelper(this);
-                int exStyle = GetWindowLong(helper.Handle, GWL_EXSTYLE);
-                SetWindowLong(helper.Handle, GWL_EXSTYLE, exStyle | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
+                Win32.MakeNoActivateToolWindow(new WindowInteropHelper(this).Handle);
             };
             
             // Position at bottom of screen only once it has an actual size —

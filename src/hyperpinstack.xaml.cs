@@ -297,10 +297,10 @@ namespace basictranscription_csharp
             double w, h;
             if (savedLayout.HasValue)
             {
-                note.Left = savedLayout.Value.Left;
-                note.Top = savedLayout.Value.Top;
-                note.Width = w = savedLayout.Value.Width;
-                note.Height = h = savedLayout.Value.Height;
+                note.Left = savedLayout.Value.X;
+                note.Top = savedLayout.Value.Y;
+                note.Width = w = savedLayout.Value.W;
+                note.Height = h = savedLayout.Value.H;
                 Log($"using saved layout {note.Left},{note.Top} {w}x{h}");
             }
             else
