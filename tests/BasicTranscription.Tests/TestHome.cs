@@ -20,6 +20,10 @@ internal static class TestHome
         Environment.SetEnvironmentVariable("XDG_CACHE_HOME", Path.Combine(Root, ".cache"));
         Environment.SetEnvironmentVariable("XDG_DOCUMENTS_DIR", Path.Combine(Root, "Documents"));
         Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Path.Combine(Root, "Desktop"));
+        // GetFolderPath gives "" for a folder that does not exist, which would turn the app's
+        // settings and notes paths into paths relative to the test's working folder.
+        foreach (var dir in new[] { ".config", Path.Combine(".local", "share"), ".cache", "Documents", "Desktop" })
+            Directory.CreateDirectory(Path.Combine(Root, dir));
     }
 }
 
