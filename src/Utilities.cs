@@ -75,6 +75,12 @@ internal static class Utilities
         return bytes < 1024 * 1024 ? $"{bytes / 1024.0:F1} KB" : $"{bytes / 1048576.0:F1} MB";
     }
 
+    /// <summary>A list row's preview of a note file, from its plain text as search indexes it.</summary>
+    public static string FilePreview(FileInfo file, int previewChars)
+        => PreviewOf(NoteTextIndex.GetLocal(file.FullName)?.Plain ?? "", previewChars);
+
+    public static int FileWords(FileInfo file) => WordsIn(NoteTextIndex.GetLocal(file.FullName)?.Plain ?? "");
+
     /// <summary>A list row's preview: the first previewChars characters, with "..." when the text
     /// is longer (the same cut a save applies to its row).</summary>
     public static string PreviewOf(string plain, int previewChars)

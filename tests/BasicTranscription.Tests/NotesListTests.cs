@@ -1,3 +1,6 @@
+using System.Text;
+using System.Text.Json.Nodes;
+
 namespace basictranscription_csharp.Tests;
 
 /// <summary>The notes list as the editor loads it: the local scan, the row previews and the order.</summary>
@@ -61,5 +64,66 @@ public class NotesListTests
 
         Assert.Equal(["b", "a"], names);
         Assert.Equal(("pc", "b"), MonkPaths.Origin(Path.Combine(dir, "b.txt"), "pc"));
+    }
+
+    [Fact]
+    public void FilePreview_ShowsTheNoteTextCutAtPreviewChars_AndCountsItsWords()
+    {
+        var dir = NewFolder();
+        var rtf = Path.Combine(dir, "styled.txt");
+        File.WriteAllBytes(rtf, Encoding.Latin1.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Segoe UI;}}\pard Shopping\par\pard Milk and bread\par}"));
+        var longNote = new FileInfo(Note(dir, "long", string.Join(" ", Enumerable.Repeat("word", 100)), DateTime.Now));
+
+        Assert.Equal("Shopping Milk and bread", Utilities.FilePreview(new FileInfo(rtf), ConfigManager.PreviewChars));
+        Assert.Equal(4, Utilities.FileWords(new FileInfo(rtf)));
+        var preview = Utilities.FilePreview(longNote, ConfigManager.PreviewChars);
+        Assert.Equal(ConfigManager.PreviewChars + 3, preview.Length);
+        Assert.EndsWith("...", preview);
+        Assert.Equal(100, Utilities.FileWords(longNote));
+    }
+}
+
+/// <summary>With all computers shown, the other computers' notes join the list as rows of their own.</summary>
+[Collection("App")]
+public class RemoteNotesListTests : BackendTest
+{
+    readonly string _savePath = ConfigManager.SavePath;
+
+    public RemoteNotesListTests()
+    {
+        ConfigManager.SavePath = Path.Combine(TestHome.Root, "notes-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(ConfigManager.SavePath);
+    }
+
+    public override void Dispose()
+    {
+        CloudSyncService.Stop(true);
+        ConfigManager.SavePath = _savePath;
+        base.Dispose();
+    }
+
+    [Fact]
+    public async Task BuildRemoteItems_GivesEachCloudNoteARowThatOpensFromItsCache()
+    {
+        var uid = await SignInAsync();
+        const string key = "Recording-1700000001000";
+        Server.AddRow(uid, "basictranscription_notes", new JsonObject
+        {
+            ["user_id"] = uid, ["computer_id"] = "pc-2", ["computer_name"] = "Laptop", ["note_key"] = key,
+            ["kind"] = "recording", ["content"] = "from the laptop", ["is_rtf"] = false, ["pinned"] = true,
+            ["created_at"] = "2025-01-01T10:00:00+00:00", ["updated_at"] = "2025-01-02T10:00:00+00:00",
+            ["deleted_at"] = null,
+        });
+        CloudSyncService.Start();
+        await WaitFor(() => CloudSyncService.GetRemoteNotes().Count == 1);
+
+        var row = Assert.Single(CloudSyncService.BuildRemoteItems(ConfigManager.ComputerId));
+
+        Assert.Equal((true, "pc-2", key, "Laptop"), (row.IsRemote, row.OriginComputerId, row.NoteKey, row.ComputerBadge));
+        Assert.Equal(CloudSyncService.CachePathFor("pc-2", key), row.TranscriptPath);
+        Assert.Equal(("from the laptop", 3), (row.TranscriptPreview, row.Words));
+        Assert.True(row.IsPinned);
+        Assert.False(row.IsHyperPinned);
+        Assert.Empty(CloudSyncService.BuildRemoteItems("pc-2"));
     }
 }
