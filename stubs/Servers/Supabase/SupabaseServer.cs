@@ -199,7 +199,7 @@ public sealed class SupabaseServer : IDisposable
             {
                 var node = JsonNode.Parse(body)!;
                 var incoming = node is JsonArray arr ? arr.Select(n => n!.AsObject()).ToList() : new() { node.AsObject() };
-                var keys = q.TryGetValue("on_conflict", out var oc) ? oc.Split(',') : Array.Empty<string>();
+                var keys = q.TryGetValue("on_conflict", out var oc) ? oc.Split(',', StringSplitOptions.RemoveEmptyEntries) : Array.Empty<string>();
                 foreach (var row in incoming)
                 {
                     var copy = (JsonObject)row.DeepClone();
