@@ -9,7 +9,7 @@ public static class UpdateService
 {
     private static readonly HttpClient httpClient = new HttpClient();
 
-    private static readonly string[] SiteBases =
+    internal static string[] SiteBases { get; set; } =
     [
         "https://site-a.example",
         "https://site-b.example",
