@@ -47,13 +47,13 @@ namespace basictranscription_csharp
         public static string Vocabulary { get; set; } = "";  // names / terms Whisper should know
         public static bool LiveTranscription { get; set; } = true;
         public static bool TranscriptCardsEnabled { get; set; } = true;  // show floating per-session transcript cards while dictating (needs LiveTranscription)
-        public static string AudioSource { get; set; } = "Microphone";  // "Microphone" | "SystemAudio" | "Both"
+        public static string AudioSource { get; set; } = "Microphone";  // "Microphone" | "System"
         public static bool OBSRecordEnabled { get; set; } = false;      // start/stop OBS Studio recording around dictation
         public static int OBSWebSocketPort { get; set; } = 4455;        // OBS → Tools → WebSocket Server Settings
         public static string OBSWebSocketPassword { get; set; } = "";
         public static bool OBSTutorialShown { get; set; } = false;      // one-time first-run OBS setup prompt already answered
         public static bool VideoWatchEnabled { get; set; } = false;     // watch folders for new videos → transcribe automatically
-        public static string VideoWatchFolders { get; set; } = "";      // pipe-separated folders to watch (pipes never appear in paths)
+        public static string VideoWatchFolders { get; set; } = "";      // ';'-separated folders to watch (';' never appears in paths)
         public static bool IsLeftTabMinimized { get; set; } = false;
         /// <summary>
         /// -1 on either axis means no saved position; values are written and read with the
