@@ -154,13 +154,13 @@ public partial class SettingsWindow : Window
 
     private void Hotkey_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        e.Handled = true;
         var key = e.Key == Key.System ? e.SystemKey : e.Key;
         // A modifier alone is still on its way to the real key.
         if (key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt
             or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin) return;
         // The app registers no hotkey without a modifier, so a bare key is not taken.
         if (Keyboard.Modifiers == ModifierKeys.None) return;
+        e.Handled = true;
 
         string modifiers = Keyboard.Modifiers.ToString(), keyName = key.ToString();
         if (sender == HotkeyBox)
