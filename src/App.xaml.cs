@@ -133,7 +133,7 @@ namespace basictranscription_csharp
             // (executeOnlyOnce false). Every later launch shows the tray window again.
             ThreadPool.RegisterWaitForSingleObject(
                 new EventWaitHandle(false, EventResetMode.AutoReset, "BasicTranscription_CSharp_ShowTray"),
-                (_, _) => Dispatcher.BeginInvoke(() => trayWindow?.ShowAtCursor()), null, -1, false);
+                (_, _) => Dispatcher.BeginInvoke(() => ShowTrayWindow(false)), null, -1, false);
 
             AppDomain.CurrentDomain.UnhandledException += (s, args) =>
             {
