@@ -59,8 +59,9 @@ public sealed class ObsWebSocketStub : IDisposable
             if (identify?["op"]?.GetValue<int>() != 1) { await ws.CloseOutputAsync(WebSocketCloseStatus.ProtocolError, "Identify expected", default); return; }
             if (_password != null && identify["d"]?["authentication"]?.GetValue<string>() != Auth(_password, salt, challenge))
             {
-                // obs-websocket closes with 4009 AuthenticationFailed.
-                await ws.CloseOutputAsync((WebSocketCloseStatus)4009, "Authentication failed.", default);
+                // obs-websocket closes with 4009 AuthenticationFailed; waiting for the client's side
+                // of the close keeps the socket open until the client has read the frame.
+                await ws.CloseAsync((WebSocketCloseStatus)4009, "Authentication failed.", default);
                 return;
             }
             await Send(ws, 2, new JsonObject { ["negotiatedRpcVersion"] = 1 });
