@@ -301,16 +301,4 @@ public partial class SettingsWindow : Window
         AccountPasswordBox.Clear();
         ShowAccount();
     }
-
-    private async void SignOut_Click(object sender, RoutedEventArgs e)
-    {
-        SignOutButton.IsEnabled = false;
-        // Edits not yet pushed go to the account being left, while its tokens still work.
-        await CloudSyncService.FlushBeforeSignOutAsync();
-        MonkAuth.SignOut();
-        // Another account's notes must not stay cached.
-        CloudSyncService.Stop(clearCache: true);
-        SignOutButton.IsEnabled = true;
-        ShowAccount();
-    }
 }
