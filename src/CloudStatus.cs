@@ -24,7 +24,8 @@ namespace basictranscription_csharp
 
     /// <summary>
     /// Whether the cloud provider is refusing the user's requests. Set by the first refusal,
-    /// cleared by the next request that works; while set, transcription runs offline.
+    /// cleared by the next request that works; while set, transcription runs offline. A refusal
+    /// holds only for the provider and key refused: another one is tried afresh.
     /// </summary>
     public static class CloudStatus
     {
@@ -34,7 +35,13 @@ namespace basictranscription_csharp
         /// <summary>Raised when a refusal starts or changes reason, not on each repeat.</summary>
         public static event Action<CloudProblem>? Refused;
 
-        public static CloudProblem? Problem { get; private set; }
+        private static CloudProblem? _problem;
+        private static string? _refusedKey;
+
+        // The provider and key in use now, to tell whether the refusal was about them.
+        private static string ActiveKey => ConfigManager.ApiProvider + "|" + ConfigManager.GetActiveApiKey();
+
+        public static CloudProblem? Problem => _refusedKey == ActiveKey ? _problem : null;
 
         public static bool IsRefused => Problem != null;
 
@@ -42,15 +49,16 @@ namespace basictranscription_csharp
         {
             // Every request after a refusal is refused again; only a new reason is news.
             if (Problem == refusal.Problem) return;
-            Problem = refusal.Problem;
+            _problem = refusal.Problem;
+            _refusedKey = ActiveKey;
             Refused?.Invoke(refusal.Problem);
             Changed?.Invoke();
         }
 
         public static void MarkWorking()
         {
-            if (Problem == null) return;
-            Problem = null;
+            if (_problem == null) return;
+            _problem = null;
             Changed?.Invoke();
         }
 

@@ -102,6 +102,11 @@ public class TranscriptionTests
                 // While refused, later requests never go to the cloud.
                 await Record.ExceptionAsync(() => TranscriptionServiceFactory.Create().TranscribeAsync(wav));
                 Assert.Equal(before + 1, Server.Requests);
+                // A new key is tried afresh: the cloud answers and the refusal is over.
+                ConfigManager.WhisperApiKey = "good-key";
+                Assert.Equal("hello", await TranscriptionServiceFactory.Create().TranscribeAsync(wav));
+                Assert.False(CloudStatus.IsRefused);
+                ConfigManager.WhisperApiKey = "sk-refused";
             }
             Assert.Equal(new[] { CloudProblem.KeyRefused, CloudProblem.KeyRefused }, refusals);
 
