@@ -42,20 +42,20 @@ namespace basictranscription_csharp
         /// Downloads the selected model, reporting the share done (0 to 1). It is written beside
         /// the final name first, so a broken download never counts as downloaded.
         /// </summary>
-        public static async Task DownloadModelAsync(Action<double>? progress = null, CancellationToken cancel = default)
+        public static async Task DownloadModelAsync(Action<double>? progress = null)
         {
             var model = SelectedModel;
             Directory.CreateDirectory(Path.GetDirectoryName(model.FilePath)!);
             var part = model.FilePath + ".part";
-            using (var source = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(model.Type, QuantizationType.NoQuantization, cancel))
+            using (var source = await WhisperGgmlDownloader.Default.GetGgmlModelAsync(model.Type, QuantizationType.NoQuantization))
             using (var file = File.Create(part))
             {
                 var buffer = new byte[81920];
                 long done = 0;
                 int read;
-                while ((read = await source.ReadAsync(buffer, cancel)) > 0)
+                while ((read = await source.ReadAsync(buffer)) > 0)
                 {
-                    await file.WriteAsync(buffer.AsMemory(0, read), cancel);
+                    await file.WriteAsync(buffer.AsMemory(0, read));
                     done += read;
                     progress?.Invoke(Math.Min(1.0, (double)done / model.Bytes));
                 }
