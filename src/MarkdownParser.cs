@@ -20,7 +20,7 @@ public static partial class MarkdownParser
     /// <summary>A piece of inline Markdown: literal text, code, or a mark around inner pieces.</summary>
     internal sealed record Piece(Mark Kind, string Text, IReadOnlyList<Piece> Inner, string? Url = null);
 
-    private static readonly Regex Heading = new(@"^(#{1,6})\s+(.*?)\s*#*\s*$");
+    private static readonly Regex Heading = new(@"^(#{1,6})\s+(.*?)(?:\s+#+)?\s*$");
     private static readonly Regex Bullet = new(@"^[-*+]\s+(.*)$");
     private static readonly Regex Numbered = new(@"^(\d{1,9})[.)]\s+(.*)$");
     private static readonly Regex Rule = new(@"^(?:(?:-\s*){3,}|(?:\*\s*){3,}|(?:_\s*){3,})$");

@@ -9,6 +9,7 @@ public class MarkdownTests
     {
         var md = string.Join("\n",
             "# Plan ##",
+            "## Learn C#",
             "Some **bold**, *italic*, `code` and [site](https://x.org) with snake_case_name.",
             "- item one",
             "  1. sub \\*literal\\*",
@@ -23,6 +24,7 @@ public class MarkdownTests
 
         Assert.Equal(string.Join("\n",
             "Plan",
+            "Learn C#",
             "Some bold, italic, code and site (https://x.org) with snake_case_name.",
             "- item one",
             "  1. sub *literal*",
