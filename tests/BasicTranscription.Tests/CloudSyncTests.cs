@@ -71,4 +71,30 @@ public class CloudSyncTests : BackendTest
             ((string?)dev["user_id"], (string?)dev["computer_id"], (string?)dev["name"], (string?)dev["platform"]));
         Assert.True(DateTimeOffset.UtcNow - DateTimeOffset.Parse((string)dev["last_seen"]!) < TimeSpan.FromMinutes(1));
     }
+
+    // With all computers shown, the other computers' notes join the list as rows of their own.
+    [Fact]
+    public async Task BuildRemoteItems_GivesEachCloudNoteARowThatOpensFromItsCache()
+    {
+        var uid = await SignInAsync();
+        const string key = "Recording-1700000001000";
+        Server.AddRow(uid, "basictranscription_notes", new JsonObject
+        {
+            ["user_id"] = uid, ["computer_id"] = "pc-2", ["computer_name"] = "Laptop", ["note_key"] = key,
+            ["kind"] = "recording", ["content"] = "from the laptop", ["is_rtf"] = false, ["pinned"] = true,
+            ["created_at"] = "2025-01-01T10:00:00+00:00", ["updated_at"] = "2025-01-02T10:00:00+00:00",
+            ["deleted_at"] = null,
+        });
+        CloudSyncService.Start();
+        await WaitFor(() => CloudSyncService.GetRemoteNotes().Count == 1);
+
+        var row = Assert.Single(CloudSyncService.BuildRemoteItems(ConfigManager.ComputerId));
+
+        Assert.Equal((true, "pc-2", key, "Laptop"), (row.IsRemote, row.OriginComputerId, row.NoteKey, row.ComputerBadge));
+        Assert.Equal(CloudSyncService.CachePathFor("pc-2", key), row.TranscriptPath);
+        Assert.Equal(("from the laptop", 3), (row.TranscriptPreview, row.Words));
+        Assert.True(row.IsPinned);
+        Assert.False(row.IsHyperPinned);
+        Assert.Empty(CloudSyncService.BuildRemoteItems("pc-2"));
+    }
 }

@@ -1,5 +1,4 @@
 using System.Text;
-using System.Text.Json.Nodes;
 
 namespace basictranscription_csharp.Tests;
 
@@ -84,50 +83,5 @@ public class NotesListTests
         Assert.Equal(ConfigManager.PreviewChars + 3, preview.Length);
         Assert.EndsWith("...", preview);
         Assert.Equal(100, Utilities.FileWords(longNote));
-    }
-}
-
-/// <summary>With all computers shown, the other computers' notes join the list as rows of their own.</summary>
-[Collection("App")]
-public class RemoteNotesListTests : BackendTest
-{
-    readonly string _savePath = ConfigManager.SavePath;
-
-    public RemoteNotesListTests()
-    {
-        ConfigManager.SavePath = Path.Combine(TestHome.Root, "notes-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ConfigManager.SavePath);
-    }
-
-    public override void Dispose()
-    {
-        CloudSyncService.Stop(true);
-        ConfigManager.SavePath = _savePath;
-        base.Dispose();
-    }
-
-    [Fact]
-    public async Task BuildRemoteItems_GivesEachCloudNoteARowThatOpensFromItsCache()
-    {
-        var uid = await SignInAsync();
-        const string key = "Recording-1700000001000";
-        Server.AddRow(uid, "basictranscription_notes", new JsonObject
-        {
-            ["user_id"] = uid, ["computer_id"] = "pc-2", ["computer_name"] = "Laptop", ["note_key"] = key,
-            ["kind"] = "recording", ["content"] = "from the laptop", ["is_rtf"] = false, ["pinned"] = true,
-            ["created_at"] = "2025-01-01T10:00:00+00:00", ["updated_at"] = "2025-01-02T10:00:00+00:00",
-            ["deleted_at"] = null,
-        });
-        CloudSyncService.Start();
-        await WaitFor(() => CloudSyncService.GetRemoteNotes().Count == 1);
-
-        var row = Assert.Single(CloudSyncService.BuildRemoteItems(ConfigManager.ComputerId));
-
-        Assert.Equal((true, "pc-2", key, "Laptop"), (row.IsRemote, row.OriginComputerId, row.NoteKey, row.ComputerBadge));
-        Assert.Equal(CloudSyncService.CachePathFor("pc-2", key), row.TranscriptPath);
-        Assert.Equal(("from the laptop", 3), (row.TranscriptPreview, row.Words));
-        Assert.True(row.IsPinned);
-        Assert.False(row.IsHyperPinned);
-        Assert.Empty(CloudSyncService.BuildRemoteItems("pc-2"));
     }
 }
