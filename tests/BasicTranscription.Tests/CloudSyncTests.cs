@@ -10,8 +10,7 @@ public class CloudSyncTests : BackendTest
 
     public CloudSyncTests()
     {
-        ConfigManager.SavePath = Path.Combine(TestHome.Root, "notes-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(ConfigManager.SavePath);
+        ConfigManager.SavePath = TestHome.NewFolder("notes");
     }
 
     public override void Dispose()

@@ -6,17 +6,10 @@ namespace basictranscription_csharp.Tests;
 [Collection("App")]
 public class NoteTextIndexTests
 {
-    static string Folder()
-    {
-        var dir = Path.Combine(TestHome.Root, "index-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     [Fact]
     public void GetLocal_ReadsPlainAndRtfNotes_WithoutMarkers()
     {
-        var dir = Folder();
+        var dir = TestHome.NewFolder("index");
         var txt = Path.Combine(dir, "a.txt");
         File.WriteAllText(txt, "First line\n\uE000Ideas\n  One\n\n\uE001\nLast\n");
         var rtf = Path.Combine(dir, "b.txt");
@@ -41,7 +34,7 @@ public class NoteTextIndexTests
     [Fact]
     public void GetLocal_KeepsEntryUntilTheFileChanges()
     {
-        var path = Path.Combine(Folder(), "n.txt");
+        var path = Path.Combine(TestHome.NewFolder("index"), "n.txt");
         File.WriteAllText(path, "old text");
         var first = NoteTextIndex.GetLocal(path);
 

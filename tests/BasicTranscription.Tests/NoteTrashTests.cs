@@ -8,7 +8,7 @@ public class NoteTrashTests
     /// <summary>Points the save folder at a new empty folder and returns it.</summary>
     static string NewSaveFolder()
     {
-        ConfigManager.SavePath = Directory.CreateDirectory(Path.Combine(TestHome.Root, "save-" + Guid.NewGuid().ToString("N"))).FullName;
+        ConfigManager.SavePath = TestHome.NewFolder("save");
         return ConfigManager.SavePath;
     }
 

@@ -6,13 +6,6 @@ namespace basictranscription_csharp.Tests;
 [Collection("App")]
 public class NotesListTests
 {
-    static string NewFolder()
-    {
-        var dir = Path.Combine(TestHome.Root, "notes-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(dir);
-        return dir;
-    }
-
     static string Note(string dir, string stem, string text, DateTime written)
     {
         var path = Path.Combine(dir, stem + ".txt");
@@ -29,7 +22,7 @@ public class NotesListTests
     [Fact]
     public void Apply_PutsRankedFirstThenPinnedThenNewest()
     {
-        var dir = NewFolder();
+        var dir = TestHome.NewFolder("notes");
         var now = DateTime.Now;
         var old = Item(Note(dir, "old", "a", now.AddDays(-3)), "old");
         var recent = Item(Note(dir, "recent", "b", now.AddDays(-1)), "recent");
@@ -51,7 +44,7 @@ public class NotesListTests
     [Fact]
     public void Scan_ListsTheFolderNotesNewestFirst()
     {
-        var dir = NewFolder();
+        var dir = TestHome.NewFolder("notes");
         var now = DateTime.Now;
         Note(dir, "a", "x", now.AddHours(-2));
         Note(dir, "b", "x", now);
@@ -72,7 +65,7 @@ public class NotesListTests
     [Fact]
     public void FilePreview_ShowsTheNoteTextCutAtPreviewChars_AndCountsItsWords()
     {
-        var dir = NewFolder();
+        var dir = TestHome.NewFolder("notes");
         var rtf = Path.Combine(dir, "styled.txt");
         File.WriteAllBytes(rtf, Encoding.Latin1.GetBytes(@"{\rtf1\ansi{\fonttbl{\f0 Segoe UI;}}\pard Shopping\par\pard Milk and bread\par}"));
         var longNote = new FileInfo(Note(dir, "long", string.Join(" ", Enumerable.Repeat("word", 100)), DateTime.Now));

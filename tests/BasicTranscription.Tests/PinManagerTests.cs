@@ -8,7 +8,7 @@ public class PinManagerTests
     /// <summary>A saved note in a new save folder.</summary>
     static string NewNote(string name = "output_1.txt")
     {
-        ConfigManager.SavePath = Directory.CreateDirectory(Path.Combine(TestHome.Root, "pins-" + Guid.NewGuid().ToString("N"))).FullName;
+        ConfigManager.SavePath = TestHome.NewFolder("pins");
         var note = Path.Combine(ConfigManager.SavePath, name);
         File.WriteAllText(note, "text");
         return note;

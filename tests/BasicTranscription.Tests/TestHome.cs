@@ -25,6 +25,10 @@ internal static class TestHome
         foreach (var dir in new[] { ".config", Path.Combine(".local", "share"), ".cache", "Documents", "Desktop" })
             Directory.CreateDirectory(Path.Combine(Root, dir));
     }
+
+    /// <summary>A new empty folder under Root, its name starting with prefix.</summary>
+    public static string NewFolder(string prefix) =>
+        Directory.CreateDirectory(Path.Combine(Root, prefix + "-" + Guid.NewGuid().ToString("N"))).FullName;
 }
 
 /// <summary>The app keeps its state in statics, so every test class shares this one collection.</summary>

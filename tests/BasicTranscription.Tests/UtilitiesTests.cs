@@ -63,7 +63,7 @@ public class UtilitiesTests
     [Fact]
     public void MoveOverPreservingCreationTime_ReplacesOrCreatesTheNote()
     {
-        var dir = Directory.CreateDirectory(Path.Combine(TestHome.Root, "move-" + Guid.NewGuid().ToString("N"))).FullName;
+        var dir = TestHome.NewFolder("move");
         string note = Path.Combine(dir, "n.txt"), fresh = Path.Combine(dir, "new.txt"), tmp = Path.Combine(dir, "n.tmp");
         File.WriteAllText(note, "old");
         File.WriteAllText(tmp, "new");
