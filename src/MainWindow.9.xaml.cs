@@ -44,7 +44,8 @@ namespace basictranscription_csharp
             IndexChip.Visibility = Visibility.Collapsed;
             var sv = GetEditorScrollViewer();
             double h = IndexLane.ActualHeight;
-            if (sv == null || h <= 0) return;
+            // A lane shorter than a dot has no room to place one (and Clamp would throw).
+            if (sv == null || h < 6) return;
             double total = Math.Max(sv.ExtentHeight, sv.ViewportHeight);
             foreach (var element in LaneElements(CurrentPage.Blocks))
             {
@@ -95,7 +96,7 @@ namespace basictranscription_csharp
             if (_caretTick == null) return;
             var sv = GetEditorScrollViewer();
             double h = IndexLane.ActualHeight;
-            if (sv == null || h <= 0) return;
+            if (sv == null || h < 2) return;
             Rect rect;
             try { rect = EditorTextBox.CaretPosition.GetCharacterRect(LogicalDirection.Forward); }
             catch { return; }
