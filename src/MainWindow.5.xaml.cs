@@ -220,7 +220,9 @@ namespace basictranscription_csharp
 
                 if (Directory.Exists(folder))
                 {
-                    // Own notes, from the save folder.
+                    // Own notes, from the save folder. The hyper-pin markers are read once for the
+                    // whole scan: each read lists the folder.
+                    var hyperPinnedNotes = PinManager.HyperPinnedNotes;
                     foreach (var (path, _) in LocalNotes.Scan(folder))
                     {
                         // Copy folders are skipped, so they never show up as notes.
@@ -232,7 +234,7 @@ namespace basictranscription_csharp
                         var (_, key) = MonkPaths.Origin(path, thisComputerId);
                         // A hyper-pinned note always counts as pinned, whatever its sidebar pin
                         // says.
-                        bool hyperPinned = PinManager.HyperPinnedNotes.Contains(key);
+                        bool hyperPinned = hyperPinnedNotes.Contains(key);
                         result.Add(new EditorItem
                         {
                             Icon = "📝",
