@@ -14,7 +14,7 @@ public partial class SettingsWindow : Window
     /// <summary>
     /// False while the controls are being filled, so filling them writes nothing back.
     /// </summary>
-    private readonly bool _ready;
+    private bool _ready;
 
     private static App TheApp => (App)Application.Current;
 
@@ -23,12 +23,7 @@ public partial class SettingsWindow : Window
         InitializeComponent();
 
         Select(ProviderBox, ConfigManager.ApiProvider);
-        WhisperKeyBox.Password = ConfigManager.WhisperApiKey;
-        GeminiKeyBox.Password = ConfigManager.GeminiApiKey;
         FillLanguages();
-        AutoLanguagesBox.Text = ConfigManager.AutoLanguages;
-        ShowAutoLanguageNames();
-        VocabularyBox.Text = ConfigManager.Vocabulary;
         foreach (var model in LocalWhisperTranscriptionService.Models)
             ModelBox.Items.Add(new ComboBoxItem { Content = $"{model.DisplayName} ({model.SizeLabel})", Tag = model.Id });
         Select(ModelBox, LocalWhisperTranscriptionService.SelectedModel.Id);
@@ -54,12 +49,25 @@ public partial class SettingsWindow : Window
         SyncBox.IsChecked = ConfigManager.MonkSyncEnabled;
 
         ShowAccount();
-        // Sign-in state also changes from elsewhere (a forced sign-out, a refresh), on any thread.
-        Action onAuth = () => Dispatcher.BeginInvoke(ShowAccount);
-        MonkAuth.AuthStateChanged += onAuth;
-        Closed += (_, _) => MonkAuth.AuthStateChanged -= onAuth;
+        // Sign-in state and the sync status also change from elsewhere (a forced sign-out, a
+        // refresh, a sync), on any thread.
+        Action onAccount = () => Dispatcher.BeginInvoke(ShowAccount);
+        MonkAuth.AuthStateChanged += onAccount;
+        CloudSyncService.SyncStatusChanged += onAccount;
+        // The account's copy and learned words change the synced settings too.
+        Action onSynced = () => Dispatcher.BeginInvoke(ShowSynced);
+        AccountSettings.Applied += onSynced;
+        WordFixes.Changed += onSynced;
+        Closed += (_, _) =>
+        {
+            MonkAuth.AuthStateChanged -= onAccount;
+            CloudSyncService.SyncStatusChanged -= onAccount;
+            AccountSettings.Applied -= onSynced;
+            WordFixes.Changed -= onSynced;
+        };
 
-        _ready = true;
+        // Last, as it lets the controls write from here on.
+        ShowSynced();
     }
 
     private static void Select(ComboBox box, string tag) =>
@@ -77,11 +85,27 @@ public partial class SettingsWindow : Window
         // choice is offered.
         try { codes = WhisperFactory.GetSupportedLanguages().ToList(); }
         catch { codes = []; }
-        if (ConfigManager.Language != "auto" && !codes.Contains(ConfigManager.Language))
-            codes = codes.Prepend(ConfigManager.Language);
         foreach (var code in codes)
             LanguageBox.Items.Add(new ComboBoxItem { Content = Utilities.LanguageName(code), Tag = code });
+    }
+
+    /// <summary>
+    /// Shows what ConfigManager holds for the synced settings, so a later edit writes no old value
+    /// back over the account's.
+    /// </summary>
+    private void ShowSynced()
+    {
+        _ready = false;
+        WhisperKeyBox.Password = ConfigManager.WhisperApiKey;
+        GeminiKeyBox.Password = ConfigManager.GeminiApiKey;
+        // A language missing from the list (Whisper's failed to load, or the account's) is offered too.
+        if (!LanguageBox.Items.OfType<ComboBoxItem>().Any(i => (string)i.Tag == ConfigManager.Language))
+            LanguageBox.Items.Insert(1, new ComboBoxItem { Content = Utilities.LanguageName(ConfigManager.Language), Tag = ConfigManager.Language });
         Select(LanguageBox, ConfigManager.Language);
+        AutoLanguagesBox.Text = ConfigManager.AutoLanguages;
+        ShowAutoLanguageNames();
+        VocabularyBox.Text = ConfigManager.Vocabulary;
+        _ready = true;
     }
 
     private void ShowAutoLanguageNames() =>
@@ -110,6 +134,8 @@ public partial class SettingsWindow : Window
         ConfigManager.Vocabulary = VocabularyBox.Text;
         ShowAutoLanguageNames();
         AccountSettings.LocalChanged();
+        // A refusal holds only for the key refused, so a new key ends the notice.
+        CloudNotice.RaiseChanged();
     }
 
     private void Model_Changed(object sender, RoutedEventArgs e)
@@ -284,6 +310,7 @@ public partial class SettingsWindow : Window
         SignedInPanel.Visibility = signedIn ? Visibility.Visible : Visibility.Collapsed;
         SignInPanel.Visibility = signedIn ? Visibility.Collapsed : Visibility.Visible;
         SignedInText.Text = "Signed in as " + MonkAuth.Email;
+        SyncStatusText.Text = CloudSyncService.LastSyncStatus;
     }
 
     private async void SignIn_Click(object sender, RoutedEventArgs e)

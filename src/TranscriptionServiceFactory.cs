@@ -68,7 +68,10 @@ namespace basictranscription_csharp
 
             try
             {
-                return await _primary.TranscribeAsync(audioData, previousText, cancel);
+                var text = await _primary.TranscribeAsync(audioData, previousText, cancel);
+                // The cloud works again, so the editor's "Offline" pill goes away.
+                TranscriptionFallbackState.Clear();
+                return text;
             }
             catch (CloudRefusedException refusal)
             {

@@ -163,6 +163,27 @@ public class TranscriptionTests
     }
 
     [Fact]
+    public async Task PassingCloudFailure_ShowsOffline_UntilTheCloudWorksAgain()
+    {
+        Use("Whisper", "good-key");
+        var wav = Recording(SpeechCode.Encode("back online"));
+        using (FakeModel())
+        {
+            try
+            {
+                // A 404 is no refusal: the fallback takes over and the state says why.
+                WhisperTranscriptionService.Url = Server.BaseUrl + "/gone";
+                await Record.ExceptionAsync(() => TranscriptionServiceFactory.Create().TranscribeAsync(wav));
+                Assert.True(TranscriptionFallbackState.IsLocalFallbackActive);
+                Assert.False(CloudStatus.IsRefused);
+            }
+            finally { WhisperTranscriptionService.Url = Server.TranscriptionsUrl; }
+            Assert.Equal("back online", await TranscriptionServiceFactory.Create().TranscribeAsync(wav));
+            Assert.False(TranscriptionFallbackState.IsLocalFallbackActive);
+        }
+    }
+
+    [Fact]
     public async Task LiveSession_Realtime_FinishesWithEveryPiece()
     {
         Use("Whisper", "good-key");
