@@ -1184,6 +1184,9 @@ namespace basictranscription_csharp
                 {
                     keyReleaseTimer?.Start();
                 }
+                // A chord released during the selection capture found no recorder to stop, so
+                // the recording ends here instead.
+                if (mouseTriggered && !_mouseChordActive) { StopRecordingAndTranscribe(); return; }
 
                 _ = Task.Run(async () =>
                 {
@@ -1201,6 +1204,8 @@ namespace basictranscription_csharp
                 capturedSelection = null;
                 targetWindowHandle = IntPtr.Zero;
                 _recordingTargetIsEditor = false;
+                recorder?.Dispose(); // the device may have failed to open, so it is released here
+                recorder = null;
                 _live?.Dispose();
                 _live = null;
                 recordingOverlay?.Close();

@@ -108,7 +108,8 @@ namespace basictranscription_csharp
 
         /// <summary>
         /// Unknown keys and lines without '=' are skipped, and a duplicate key takes the last value
-        /// in the file. Any I/O error is swallowed and leaves the remaining defaults in place.
+        /// in the file. Any I/O error is swallowed and leaves the remaining defaults in place; Save
+        /// then writes nothing, so those defaults never replace the unread file.
         /// </summary>
         public static void Load()
         {
@@ -174,7 +175,7 @@ namespace basictranscription_csharp
                     }
                 }
             }
-            catch { }
+            catch { _loaded = false; }
         }
 
         /// <summary>

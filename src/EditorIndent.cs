@@ -104,8 +104,8 @@ namespace basictranscription_csharp
         {
             double cur = IndentOf(p);
             // Example: at 240 an indent reaches 256 instead of 272, and at 16 an outdent reaches
-            // 0.
-            double target = outdent ? System.Math.Max(0, cur - StepDip) : System.Math.Min(MaxDip, cur + StepDip);
+            // 0. A margin already past the cap is left where it is by an indent.
+            double target = outdent ? System.Math.Max(0, cur - StepDip) : System.Math.Max(cur, System.Math.Min(MaxDip, cur + StepDip));
 
             // Hanging paragraph (non-zero text-indent): the hang is dropped and the margin
             // moves in the same press.

@@ -139,9 +139,14 @@ namespace basictranscription_csharp
                 psi.ArgumentList.Add(arg);
             using var proc = Process.Start(psi) ?? throw new Exception("Could not start ffmpeg process.");
             proc.BeginErrorReadLine(); // drain stderr so ffmpeg never blocks on a full pipe
-            // After the timeout ffmpeg keeps running; only the output-file check below decides
-            // success.
-            proc.WaitForExit(120000); // 2 min timeout
+            // A conversion still running after the timeout is stopped, so a partial WAV is
+            // never transcribed and the temp file can be deleted.
+            if (!proc.WaitForExit(120000)) // 2 min timeout
+            {
+                try { proc.Kill(true); proc.WaitForExit(); } catch { }
+                try { File.Delete(tempPath); } catch { }
+                throw new Exception("ffmpeg took longer than 2 minutes to convert the file.");
+            }
             if (!File.Exists(tempPath) || new FileInfo(tempPath).Length == 0)
                 throw new Exception("ffmpeg produced no output. The file may be corrupt or unsupported.");
             return tempPath;

@@ -29,6 +29,7 @@ namespace basictranscription_csharp
         private bool _isClosing;
         private bool _confirmingDelete;
         private bool _deleted; // set once the note is trashed, so closing writes neither it nor its layout back
+        private bool _loadFailed; // set when the file could not be read, so the blank editor is never saved over it
 
         private DispatcherTimer _deleteConfirmResetTimer;
 
@@ -178,7 +179,8 @@ namespace basictranscription_csharp
             }
             catch
             {
-                // Leave blank on load failure
+                // Leave blank on load failure, and never save that blank over the unread file
+                _loadFailed = true;
             }
             finally
             {
@@ -188,6 +190,7 @@ namespace basictranscription_csharp
 
         private void SaveNow()
         {
+            if (_loadFailed) return;
             try
             {
                 var range = new TextRange(EditorBox.Document.ContentStart, EditorBox.Document.ContentEnd);

@@ -249,7 +249,7 @@ namespace basictranscription_csharp
             {
                 // Samples are read as little-endian signed 16-bit values. An odd trailing byte is
                 // skipped.
-                int s = Math.Abs((short)(buf[i] | (buf[i + 1] << 8)));
+                int s = Math.Abs((int)(short)(buf[i] | (buf[i + 1] << 8)));
                 if (s > peak) peak = s;
             }
             return peak / 32768f;

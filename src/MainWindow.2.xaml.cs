@@ -196,9 +196,8 @@ namespace basictranscription_csharp
                         PlaceCaretAfter(prev);
                     }
                     SetSelectedPill(prev);
-                    // The result is ignored: the block stays selected, and the selected-block
-                    // branch performs the deletion on the next key press.
-                    ConfirmBlockDelete(new[] { TitleOf(prev) });
+                    // A confirmed prompt deletes the block; otherwise it stays selected.
+                    if (ConfirmBlockDelete(new[] { TitleOf(prev) })) DeletePill(prev);
                     e.Handled = true;
                     return true;
                 }
@@ -218,7 +217,7 @@ namespace basictranscription_csharp
                     }
                     PlaceCaretAfter(next);
                     SetSelectedPill(next);
-                    ConfirmBlockDelete(new[] { TitleOf(next) });
+                    if (ConfirmBlockDelete(new[] { TitleOf(next) })) DeletePill(next);
                     e.Handled = true;
                     return true;
                 }

@@ -564,12 +564,14 @@ namespace basictranscription_csharp
             {
                 saveTimer.Stop();
                 saveQueued = false;
+                EditorItem? previousItem = null;
+                byte[]? rtfData = null;
                 try
                 {
-                    var previousItem = ResolveSaveTarget(currentItem, "switching notes");
+                    previousItem = ResolveSaveTarget(currentItem, "switching notes");
 
                     // The bytes are captured now, while the editor still holds the previous note.
-                    byte[] rtfData = GetRtfBytes();
+                    rtfData = GetRtfBytes();
                     if (previousItem != null)
                     {
                         if (isSaving)
@@ -599,7 +601,16 @@ namespace basictranscription_csharp
                         }
                     }
                 }
-                catch { /* Ignore errors */ }
+                catch
+                {
+                    // A write that failed is queued for the save timer, which retries it, falls
+                    // back to the cache and shows any error, so the edits are not lost.
+                    if (previousItem != null && rtfData != null)
+                    {
+                        _pendingWrites.Enqueue((previousItem, previousItem.TranscriptPath, rtfData, GetPlainText()));
+                        saveTimer.Start();
+                    }
+                }
             }
 
             // Ctrl-select keeps the other selected items. A plain select clears them.

@@ -512,9 +512,14 @@ namespace basictranscription_csharp
                     && string.IsNullOrWhiteSpace(
                         new TextRange(curPara.ContentStart, curPara.ContentEnd).Text);
 
-                // Blocks go after the caret's paragraph. When no paragraph holds the caret, they
-                // go after the last block, and if the document has no blocks they are added to it.
-                Block anchor = (Block?)curPara ?? doc.Blocks.LastBlock!;
+                // Blocks go after the document-level block holding the caret's paragraph (the
+                // paragraph itself, or the list or table it sits in). When no paragraph holds the
+                // caret, they go after the last block, and if the document has no blocks they are
+                // added to it.
+                Block? anchor = null;
+                for (var el = curPara as FrameworkContentElement; el != null; el = el.Parent as FrameworkContentElement)
+                    if (el is Block top && top.Parent == doc) anchor = top;
+                anchor ??= doc.Blocks.LastBlock;
                 foreach (var b in blocks)
                 {
                     if (anchor != null) doc.Blocks.InsertAfter(anchor, b);

@@ -264,8 +264,8 @@ namespace basictranscription_csharp
                         else
                         {
                             // If the file can't be read (gone or locked), the note keeps its
-                            // creation time as its date.
-                            try { modified = File.GetLastWriteTime(n.Path); } catch { }
+                            // creation time as its date (a missing file reads as 1601, not an error).
+                            try { if (File.Exists(n.Path)) modified = File.GetLastWriteTime(n.Path); } catch { }
                         }
 
                         string label = NoteLabel(entry.Outline.FirstLine);

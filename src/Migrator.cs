@@ -52,21 +52,20 @@ public static class Migrator
                 (!string.IsNullOrEmpty(pfX86) && exeDir.StartsWith(pfX86, StringComparison.OrdinalIgnoreCase));
             if (!inPf) return false;
 
-            // Copy the whole app folder (data/ included).
-            CopyDirectory(exeDir, target);
+            // Copy the whole app folder (data/ included); an incomplete copy is never launched.
+            if (!CopyDirectory(exeDir, target))
+                return false;
 
             // Verify we actually got the exe in place.
             string destExe = Path.Combine(target, ExeName);
             if (!File.Exists(destExe))
                 return false;
 
-            // Repoint Run key (best-effort).
+            // Repoint Run key (best-effort), only where start-at-login already has an entry.
             try
             {
-                // CreateSubKey opens the key or creates it, so the Run entry can be written even
-                // if the key does not exist yet.
-                using var key = Registry.CurrentUser.CreateSubKey(RunKey);
-                key?.SetValue(RunName, destExe);
+                using var key = Registry.CurrentUser.OpenSubKey(RunKey, writable: true);
+                if (key?.GetValue(RunName) != null) key.SetValue(RunName, destExe);
             }
             catch { /* non-fatal */ }
 
@@ -89,8 +88,9 @@ public static class Migrator
         }
     }
 
-    private static void CopyDirectory(string src, string dst)
+    private static bool CopyDirectory(string src, string dst)
     {
+        bool copiedAll = true;
         Directory.CreateDirectory(dst);
 
         // Recreate the directory tree.
@@ -100,8 +100,7 @@ public static class Migrator
             Directory.CreateDirectory(Path.Combine(dst, rel));
         }
 
-        // A file that cannot be copied is skipped, so a partial copy is possible; only the exe is
-        // verified afterwards.
+        // A file that cannot be copied is skipped and the copy reported incomplete.
         foreach (string file in Directory.GetFiles(src, "*", SearchOption.AllDirectories))
         {
             string rel = Path.GetRelativePath(src, file);
@@ -116,7 +115,8 @@ public static class Migrator
                 // existing files.
                 File.Copy(file, destFile, overwrite: true);
             }
-            catch { /* best-effort per file */ }
+            catch { copiedAll = false; }
         }
+        return copiedAll;
     }
 }

@@ -18,6 +18,7 @@ public static class NoteTrash
     /// already-gone note reports false
     public static bool TrashNote(string txtPath)
     {
+        string moved;
         // A missing note is reported as false before anything is created, so no Trash folder
         // appears for a no-op.
         if (string.IsNullOrEmpty(txtPath) || !System.IO.File.Exists(txtPath)) return false;
@@ -26,24 +27,25 @@ public static class NoteTrash
             System.IO.Directory.CreateDirectory(TrashDir);
             // The note moves first; companions follow only if it succeeded, so a locked note
             // leaves its audio and sidecars in place with it.
-            MoveInto(txtPath);
+            moved = MoveInto(txtPath);
         }
         catch
         {
             return false;
         }
-        try { TryMove(System.IO.Path.ChangeExtension(txtPath, ".wav")); } catch { } // best-effort
+        try { TryMove(System.IO.Path.ChangeExtension(txtPath, ".wav"), System.IO.Path.ChangeExtension(moved, ".wav")); } catch { } // best-effort
         // Sidecars are named by appending to the full note name, so "a.txt" pairs with
-        // "a.txt.pinned", unlike the .wav, which replaces the extension.
-        foreach (var ext in Sidecars) TryMove(txtPath + ext);
+        // "a.txt.pinned", unlike the .wav, which replaces the extension. They follow the note's
+        // name in Trash, "a (1).txt" included, so the pairs survive a restore.
+        foreach (var ext in Sidecars) TryMove(txtPath + ext, moved + ext);
         return true;
     }
 
     /// swallows IO errors on purpose: a companion file left behind is a small
     /// loss next to a failed delete
-    private static void TryMove(string src)
+    private static void TryMove(string src, string dest)
     {
-        try { if (System.IO.File.Exists(src)) MoveInto(src); } catch { }
+        try { if (System.IO.File.Exists(src)) System.IO.File.Move(src, UniqueDest(dest)); } catch { }
     }
 
     /// trashes an in-memory body under a note-style name
@@ -81,10 +83,11 @@ public static class NoteTrash
 
     /// File.Move's default errors when a same-named note is already trashed;
     /// a duplicate name must not turn a delete into a failure
-    private static void MoveInto(string src)
+    private static string MoveInto(string src)
     {
         var dest = UniqueDest(System.IO.Path.Combine(TrashDir, System.IO.Path.GetFileName(src)));
         System.IO.File.Move(src, dest);
+        return dest;
     }
 
     /// <summary>

@@ -52,6 +52,7 @@ public partial class OBSTutorialWindow : Window
     /// </summary>
     private IWavePlayer? _waveOut;
     private WaveStream? _audioStream;
+    private int _narrationRequest; // each play or close bumps it, so an older download never starts playing
 
     // ── Constructor ───────────────────────────────────────────────────────────
 
@@ -117,8 +118,8 @@ public partial class OBSTutorialWindow : Window
         ShowSlide(0);
 
         // Closing the window by any route, whether Skip, Finish or the title bar, releases the
-        // audio device.
-        Closed += (_, _) => StopAudio();
+        // audio device, and a narration still downloading never starts.
+        Closed += (_, _) => { _narrationRequest++; StopAudio(); };
     }
 
     // ── Navigation ────────────────────────────────────────────────────────────
@@ -230,6 +231,7 @@ public partial class OBSTutorialWindow : Window
     {
         // Any clip still playing is stopped before the await. This keeps a slow download from
         // leaving the old narration running under the new slide.
+        int request = ++_narrationRequest;
         StopAudio();
         string? file = await GetOrGenerateAudioAsync(slideIndex, _slides[slideIndex].Narration);
         // A null result covers every failure in GetOrGenerateAudioAsync: no API key, an HTTP
@@ -237,8 +239,9 @@ public partial class OBSTutorialWindow : Window
         if (file == null || !File.Exists(file)) return;
         // The index is checked again after the await because the user may have moved to another
         // slide while the file was being fetched or generated. Without this check, narration for a
-        // slide that is no longer shown would start playing.
-        if (_current != slideIndex) return;  // user navigated away
+        // slide that is no longer shown would start playing. A newer play of the same slide
+        // (Replay) or a closed window also ends this one.
+        if (_current != slideIndex || request != _narrationRequest) return;  // user navigated away
 
         try
         {

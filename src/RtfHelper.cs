@@ -139,7 +139,8 @@ namespace basictranscription_csharp
                 }
                 else if (skipUntilDepth >= 0 && depth >= skipUntilDepth)
                 {
-                    i++;
+                    // A backslash takes the next character with it, so an escaped brace is text.
+                    i += ch == '\\' ? 2 : 1;
                 }
                 else if (ch == '\\')
                 {

@@ -33,6 +33,8 @@ public class VideoFolderWatcherService : IDisposable
     private readonly List<(DateTime Start, DateTime End)> _obsSessions = new();
     private DateTime? _obsSessionStart;
     private readonly object _lock = new();
+    private Task _scan = Task.CompletedTask; // the latest startup scan, which the next one waits for
+    private int _scanGeneration; // bumped by StopWatching, so a scan from an earlier start stops
 
     public VideoFolderWatcherService()
     {
@@ -73,13 +75,14 @@ public class VideoFolderWatcherService : IDisposable
             _watchers.Add(watcher);
         }
 
-        _ = ScanExistingFilesAsync();
+        _scan = ScanExistingFilesAsync(_scan);
     }
 
     public void StopWatching()
     {
         lock (_lock)
         {
+            _scanGeneration++;
             foreach (var t in _debounceTimers.Values) { t.Stop(); t.Dispose(); }
             _debounceTimers.Clear();
         }
@@ -184,8 +187,12 @@ public class VideoFolderWatcherService : IDisposable
     // ── Scanning / transcription ──────────────────────────────────────────────
 
     /// <summary>Scan watched folders for videos that were never transcribed.</summary>
-    private async Task ScanExistingFilesAsync()
+    private async Task ScanExistingFilesAsync(Task previous)
     {
+        int scan = _scanGeneration;
+        // The earlier scan stops after its file in progress, which it has marked processed by
+        // then, so no video is transcribed twice.
+        await previous;
         var folders = ConfigManager.VideoWatchFolders.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         foreach (var folder in folders)
         {
@@ -205,6 +212,7 @@ public class VideoFolderWatcherService : IDisposable
                 bool shouldTranscribe;
                 lock (_lock)
                 {
+                    if (scan != _scanGeneration) return;
                     if (_processedFiles.Contains(path)) continue;
                     shouldTranscribe = !IsObsTriggeredFile(path);
                     if (!shouldTranscribe)

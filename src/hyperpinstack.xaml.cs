@@ -207,7 +207,7 @@ namespace basictranscription_csharp
             // Heat runs from 0 (hot) to 1 (cold). For example, a note last touched 6 hours ago
             // gives 0.5, a color halfway between orange and near-black.
             if (lastMs == 0) heat = 1.0; // no history = fully cold
-            else heat = Math.Min(1.0, (nowMs - lastMs) / CooldownMs);
+            else heat = Math.Clamp((nowMs - lastMs) / CooldownMs, 0.0, 1.0); // a future time (clock skew) is hot
 
             byte r = (byte)(HotColor.R + (ColdColor.R - HotColor.R) * heat);
             byte g = (byte)(HotColor.G + (ColdColor.G - HotColor.G) * heat);
@@ -307,6 +307,8 @@ namespace basictranscription_csharp
             {
                 w = 320; h = 220;
                 var anchor = icon.PointToScreen(new Point(0, 0));
+                // PointToScreen gives device pixels; the window is placed in DIPs.
+                anchor = PresentationSource.FromVisual(icon)?.CompositionTarget?.TransformFromDevice.Transform(anchor) ?? anchor;
                 note.Left = anchor.X - w - 10;
                 note.Top = anchor.Y - 20;
                 Log($"anchor pre-clamp {note.Left},{note.Top}");

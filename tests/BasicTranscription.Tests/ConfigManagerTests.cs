@@ -31,6 +31,11 @@ public class ConfigManagerTests
 
         Assert.Equal(["HotkeyKey=Q"], File.ReadAllLines(Ini));
         Assert.NotEqual("", ConfigManager.ComputerId);
+
+        // Nor after a Load that could not read it (held open by another program).
+        using (new FileStream(Ini, FileMode.Open, FileAccess.Read, FileShare.None)) ConfigManager.Load();
+        ConfigManager.Save();
+        Assert.Equal(["HotkeyKey=Q"], File.ReadAllLines(Ini));
     }
 
     [Fact]

@@ -203,6 +203,7 @@ public class TranscriptionTests
         Use("Gemini", "good-key");
         using var session = LiveSession.TryStart();
         Assert.Equal("Gemini pieces", session.EngineName);
+        session.Feed(new byte[] { 0x00, 0x80 }, 2); // one clipped sample at full-scale negative
         Dictate(session, 4500, "one for the road", "two for the show");
         Assert.Equal("one for the road two for the show", await session.FinishAsync());
     }
