@@ -270,6 +270,7 @@ public partial class OBSTutorialWindow : Window
         // With no key configured, nothing is requested and the tutorial runs without audio.
         if (string.IsNullOrWhiteSpace(apiKey)) return null;
 
+        string? part = null;
         try
         {
             // The anonymous object's property names become the JSON field names, so they must keep
@@ -297,11 +298,16 @@ public partial class OBSTutorialWindow : Window
             // slide tries the request again.
             if (!resp.IsSuccessStatusCode) return null;
             // The whole response body is read into memory before the write. A cached file
-            // therefore never comes from a response that failed partway through reading.
-            await File.WriteAllBytesAsync(path, await resp.Content.ReadAsByteArrayAsync());
+            // therefore never comes from a response that failed partway through reading. It is
+            // written beside the clip and moved into place whole: a Replay during the first
+            // download runs a second one for the same slide, and neither write may collide with
+            // the other or hand a half-written clip to a play.
+            part = path + $".{Guid.NewGuid():N}.part";
+            await File.WriteAllBytesAsync(part, await resp.Content.ReadAsByteArrayAsync());
+            File.Move(part, path, overwrite: true);
             return path;
         }
-        catch { return null; }
+        catch { if (part != null) File.Delete(part); return null; }
     }
 
     // ── Diagram builders ──────────────────────────────────────────────────────
