@@ -80,7 +80,7 @@ namespace basictranscription_csharp
         /// in-memory call. At 16 kHz, 16-bit mono (32,000 bytes per second), 60 × 16000 × 2 × 5 =
         /// 9,600,000 bytes, which is 300 s.
         /// </summary>
-        private const int LiveChunkThresholdBytes = 60 * 16000 * 2 * 5; // 5 min of WAV audio
+        private const int FileTranscriptionThresholdBytes = 60 * AudioRecorder.SampleRate * 2 * 5; // 5 min of WAV audio
 
         private uint _wmTaskbarCreated;
         private System.Windows.Window? _messageWindow;
@@ -192,25 +192,25 @@ namespace basictranscription_csharp
                     notifyIcon?.ShowBalloonTip(3000, "Video transcribed", videoName, System.Windows.Forms.ToolTipIcon.Info);
                 });
             };
-            string? _lastFailureErr = null;
+            string? lastFailureErr = null;
             _videoWatcher.TranscriptionFailed += (videoName, err) =>
             {
                 Dispatcher.BeginInvoke(() =>
                 {
                     SetTrayStatus(TrayStatus.Normal);
                     // Don't spam toasts — show at most one per unique error.
-                    if (err == _lastFailureErr) return;
-                    _lastFailureErr = err;
+                    if (err == lastFailureErr) return;
+                    lastFailureErr = err;
                     notifyIcon?.ShowBalloonTip(1500, "", "Skipped: " + videoName, System.Windows.Forms.ToolTipIcon.None);
                 });
             };
-            bool _whisperPromptShown = false;
+            bool whisperPromptShown = false;
             _videoWatcher.ModelNotReady += () =>
             {
                 Dispatcher.BeginInvoke(() =>
                 {
-                    if (_whisperPromptShown) return;
-                    _whisperPromptShown = true;
+                    if (whisperPromptShown) return;
+                    whisperPromptShown = true;
                     var result = System.Windows.MessageBox.Show(
                         $"Video folder watching is enabled, but the Local Whisper model ({LocalWhisperTranscriptionService.SelectedModel.DisplayName}) isn't installed yet.\n\nDownload it now? ({LocalWhisperTranscriptionService.SelectedModel.SizeLabel}, free, runs offline)",
                         "Local Whisper not installed",
@@ -262,7 +262,7 @@ namespace basictranscription_csharp
 
             CloudNotice.Changed += () => Dispatcher.BeginInvoke(() =>
             {
-                if (_pill != null) ShowEngineOnPill(_pill, _pillSession);
+                if (_pill != null) ShowNoticeOnPill(_pill, _pillSession);
                 TranscriptCards.NoticeChanged();
             });
 
@@ -359,7 +359,7 @@ namespace basictranscription_csharp
             Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
             "basictranscription_crash.log");
 
-        private static string LiveLogPath => System.IO.Path.Combine(
+        private static string ContinuousLogPath => System.IO.Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
             "basictranscription_live.log");
 
@@ -385,7 +385,7 @@ namespace basictranscription_csharp
         {
             try
             {
-                System.IO.File.AppendAllText(LiveLogPath, $"[{DateTime.Now:HH:mm:ss.fff}] {msg}\n");
+                System.IO.File.AppendAllText(ContinuousLogPath, $"[{DateTime.Now:HH:mm:ss.fff}] {msg}\n");
             }
             catch { }
         }
@@ -982,7 +982,6 @@ namespace basictranscription_csharp
 
         private async void ProcessContinuousChunkAsync()
         {
-            const int MinAudioBytes = 1000;
             // Continuous mode may have stopped between the callback and this dispatch. The flag is
             // cleared so a later session starts clean.
             if (!_isContinuousMode || recorder == null) { _vadProcessingChunk = false; return; }
@@ -991,8 +990,8 @@ namespace basictranscription_csharp
             recorder = null;
             recordingOverlay?.SetContinuousProcessing();
             recordingOverlay?.UpdateAudioLevel(0);
-            LogContinuous($"=== chunk start: bytes={chunkAudio.Length}, min={MinAudioBytes}");
-            if (chunkAudio.Length < MinAudioBytes)
+            LogContinuous($"=== chunk start: bytes={chunkAudio.Length}, min={AudioRecorder.MinAudioBytes}");
+            if (chunkAudio.Length < AudioRecorder.MinAudioBytes)
             {
                 LogContinuous("SKIPPED: under min audio bytes");
                 notifyIcon?.ShowBalloonTip(1500, "Live", "Chunk too short — skipped.", System.Windows.Forms.ToolTipIcon.None);
@@ -1115,9 +1114,8 @@ namespace basictranscription_csharp
                     fullscreenEditor.IsVisible && fullscreenEditor.IsActive;
                 targetWindowHandle = Win32.GetForegroundWindow();
 
-                string? selection = await SelectionHelper.CaptureSelectionAsync(
+                capturedSelection = await SelectionHelper.CaptureSelectionAsync(
                     mouseTriggered ? 0 : KeyInterop.VirtualKeyFromKey(configuredKey));
-                capturedSelection = selection;
 
                 paster.Reset();
                 recorder = new AudioRecorder();
@@ -1141,11 +1139,11 @@ namespace basictranscription_csharp
                     session.TextChanged += (text) =>
                         Dispatcher.BeginInvoke(() => pill.SetLiveText(text));
                     session.EngineChanged += () =>
-                        Dispatcher.BeginInvoke(() => ShowEngineOnPill(pill, session));
+                        Dispatcher.BeginInvoke(() => ShowNoticeOnPill(pill, session));
                 }
                 _pill = pill;
                 _pillSession = session;
-                ShowEngineOnPill(pill, session);
+                ShowNoticeOnPill(pill, session);
                 pill.ActionRequested += a => OnPillAction(pill, session, a);
 
                 recordingOverlay.MaxDurationReached += (_, _) =>
@@ -1234,7 +1232,7 @@ namespace basictranscription_csharp
 
         /* The engine name is kept out of the pill; its slot shows the current
             cloud notice, if there is one. */
-        private static void ShowEngineOnPill(RecordingOverlay pill, LiveSession? session)
+        private static void ShowNoticeOnPill(RecordingOverlay pill, LiveSession? session)
         {
             pill.HideEngine();
             pill.SetNotice(CloudNotice.Current());
@@ -1243,14 +1241,13 @@ namespace basictranscription_csharp
         private void OnPillAction(RecordingOverlay pill, LiveSession? session, string action)
         {
             CloudNotice.Run(action);
-            ShowEngineOnPill(pill, session);
+            ShowNoticeOnPill(pill, session);
         }
 
         // The pill closes as the key goes up; decoding, pasting and the
         // transcript card follow once the recording is saved.
         private async void StopRecordingAndTranscribe()
         {
-            const int MinAudioBytes = 1000;
             if (!isRecording || recorder == null) return;
             // The flag is cleared first. Every later stop trigger (release timer, maximum
             // duration, pill close, mouse chord, double tap) then returns at the guard above.
@@ -1268,8 +1265,7 @@ namespace basictranscription_csharp
             RecordingOverlay? overlay = recordingOverlay;
             recordingOverlay = null;
             // The pill closes as soon as the recording stops, before transcription. ClosePill can
-            // be called again later; after the first call it does nothing more than clear the
-            // current pill reference, and only once.
+            // be called again later; after the first call it does nothing.
             ClosePill();
             // Selection, target and editor flag are copied to locals and cleared. A new recording
             // can then start while this one is still being transcribed.
@@ -1285,7 +1281,7 @@ namespace basictranscription_csharp
 
             // 1000 bytes is about 31 ms of audio at 32,000 bytes per second. Anything shorter is
             // dropped without saving a file or showing a message.
-            if (audioData.Length < MinAudioBytes)
+            if (audioData.Length < AudioRecorder.MinAudioBytes)
             {
                 session?.Dispose();
                 ClosePill();
@@ -1353,7 +1349,7 @@ namespace basictranscription_csharp
                     // gave nothing back.
                     if (text == null)
                     {
-                        text = audioData.Length > LiveChunkThresholdBytes
+                        text = audioData.Length > FileTranscriptionThresholdBytes
                             ? await new FileTranscriptionService().TranscribeFileAsync(filePath)
                             : await TranscriptionServiceFactory.Create().TranscribeAsync(audioData);
                     }
@@ -1792,10 +1788,10 @@ namespace basictranscription_csharp
             // while Windows still calls it.
             _mouseHookProc = MouseHookProc;
             using (var proc = Process.GetCurrentProcess())
-            using (var nameModule = proc.MainModule!)
+            using (var mainModule = proc.MainModule!)
                 _mouseHookHandle = Win32.SetWindowsHookEx(
                     14 /* WH_MOUSE_LL */, _mouseHookProc,
-                    Win32.GetModuleHandle(nameModule.ModuleName)!, 0);
+                    Win32.GetModuleHandle(mainModule.ModuleName), 0);
         }
 
         public void UninstallMouseHook()

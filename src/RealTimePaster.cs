@@ -101,7 +101,7 @@ namespace basictranscription_csharp
                         // Type final text
                         TypeText(text);
                         
-                        // Reset
+                        // Update tracking
                         _lastPastedText = text;
                         _lastPastedLength = text.Length;
                     }

@@ -19,8 +19,7 @@ namespace basictranscription_csharp
             var tcs = new TaskCompletionSource<string>();
             var thread = new Thread(() => {
                 try {
-                    string result = DoCaptureSelection(hotkeyVk);
-                    tcs.SetResult(result);
+                    tcs.SetResult(DoCaptureSelection(hotkeyVk));
                 } catch (Exception) {
                     tcs.SetResult(string.Empty);
                 }

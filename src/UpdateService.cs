@@ -124,14 +124,14 @@ public static class UpdateService
         await ApplyUpdateAsync(zipPath, remoteVersion, timestamp);
     }
 
-    // Records the outcome of the last remote check. Best-effort.
     private static string NotesDir()
     {
-        string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BasicTranscription");
+        string dir = ConfigManager.LocalDataDir;
         Directory.CreateDirectory(dir);
         return dir;
     }
 
+    // Records the outcome of the last remote check. Best-effort.
     private static void NoteCheck(bool ok, string? site, string local, string? remote)
     {
         try
