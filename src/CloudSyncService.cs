@@ -21,7 +21,7 @@ public static class CloudSyncService
     private const string DevicesTable = "basictranscription_devices";
     private const int UpsertChunkSize = 50;                 // <=50 rows per upsert request
     private const int PullPageSize = 1000;
-    private const int DeviceUpsertEverySyncs = 60;          // cheap heartbeat keeps like-this devices warm
+    private const int DeviceUpsertEverySyncs = 60;          // cheap heartbeat keeps this device's row fresh
     /// <summary>How many periodic ticks may pass before we do a FULL pull+reconcile even if the
     /// cheap look hasn't changed.</summary>
     private const int FullCycleEveryTicks = 20;
@@ -761,8 +761,8 @@ public static class CloudSyncService
                 duration = File.Exists(wav) ? Math.Max(0.0, (new FileInfo(wav).Length - 44) / 32000.0) : 0;
             }
 
-            var durationMs = PinManager.GetLastInteractionMs(txtPath);
-            var heat = durationMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(durationMs) : (DateTimeOffset?)null;
+            var lastInteractionMs = PinManager.GetLastInteractionMs(txtPath);
+            var heat = lastInteractionMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(lastInteractionMs) : (DateTimeOffset?)null;
 
             return new NoteRow
             {
@@ -847,12 +847,12 @@ public static class CloudSyncService
     /// The 2000–2100 range guards an arbitrary large number in a user-named stem.</summary>
     private static DateTimeOffset? ParseStemTimestamp(string stem)
     {
-        var us = stem.LastIndexOf('-');
+        var dash = stem.LastIndexOf('-');
         // The bounds are 2000-01-01 and 2100-01-01 UTC in epoch milliseconds. For example,
         // "Note-1700000000000" parses to a time in 2023.
         const long minMs = 946684800000L, maxMs = 4102444800000L;
-        if (us < 0 || us == stem.Length - 1
-            || !long.TryParse(stem.AsSpan(us + 1), out var ms) || ms < minMs || ms > maxMs) return null;
+        if (dash < 0 || dash == stem.Length - 1
+            || !long.TryParse(stem.AsSpan(dash + 1), out var ms) || ms < minMs || ms > maxMs) return null;
         try { return DateTimeOffset.FromUnixTimeMilliseconds(ms); } catch { return null; }
     }
 

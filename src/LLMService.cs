@@ -130,8 +130,8 @@ namespace basictranscription_csharp
             if (candidates.GetArrayLength() > 0)
             {
                 var candidate = candidates[0];
-                var content_prop = candidate.GetProperty("content");
-                var parts = content_prop.GetProperty("parts");
+                var contentElement = candidate.GetProperty("content");
+                var parts = contentElement.GetProperty("parts");
                 if (parts.GetArrayLength() > 0)
                 {
                     return parts[0].GetProperty("text").GetString()?.Trim() ?? "";

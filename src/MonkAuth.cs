@@ -37,8 +37,8 @@ public static class MonkAuth
         };
     }
 
-    static readonly string SessionPath = Environment.GetEnvironmentVariable("BT_SESSION_FILE") is { Length: > 0 } over
-        ? over
+    static readonly string SessionPath = Environment.GetEnvironmentVariable("BT_SESSION_FILE") is { Length: > 0 } overridePath
+        ? overridePath
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BasicTranscription", "session.json");
 
     static readonly SemaphoreSlim RefreshLock = new(1, 1);

@@ -13,10 +13,7 @@ namespace basictranscription_csharp;
 /// </summary>
 public static class NoteLocations
 {
-    /// <summary>
-    /// Not readonly, but nothing shown reassigns it.
-    /// </summary>
-    static string _path = Path.Combine(
+    static readonly string _path = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         "BasicTranscription", "note-locations.json");
 

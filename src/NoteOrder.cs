@@ -30,8 +30,7 @@ public static class NoteOrder
         try
         {
             if (!File.Exists(OrderPath)) return;
-            // The explicit null options choose the overload that takes JsonSerializerOptions.
-            var s = JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(OrderPath), (JsonSerializerOptions?)null);
+            var s = JsonSerializer.Deserialize<Dictionary<string, double>>(File.ReadAllText(OrderPath));
             // The deserialized dictionary compares case-sensitively, so it is rebuilt with the
             // case-insensitive comparer.
             if (s != null) _ranks = new(s, StringComparer.OrdinalIgnoreCase);

@@ -6,7 +6,7 @@ namespace basictranscription_csharp;
 
 public static class QrPicture
 {
-    /// <summary>Dark modules of the same characters MakePng draws - for UIs that build their own BitmapSource (account_window).</summary>
+    /// <summary>Dark modules of the same QR code <see cref="Png"/> draws, for UIs that build their own BitmapSource.</summary>
     public static bool[,] Modules(string text)
     {
         using var gen = new QRCodeGenerator();

@@ -31,10 +31,10 @@ namespace basictranscription_csharp
         public static string StripToPlainText(string rtf)
         {
             // Convert string to Latin1 to preserve raw bytes
-            var b1 = Encoding.Latin1.GetBytes(rtf);
+            var bytes = Encoding.Latin1.GetBytes(rtf);
             // Latin1 maps chars 0–255 one-to-one to bytes, so an RTF string built from raw bytes
             // round-trips unchanged. Chars above 255 are replaced.
-            return StripToPlainText(b1, b1.Length);
+            return StripToPlainText(bytes, bytes.Length);
         }
 
         public static string StripToPlainText(byte[] buf, int len)
@@ -57,9 +57,8 @@ namespace basictranscription_csharp
             // mode.
             if (len < 5) return "";
 
-            bool keepI = paras != null;
-            var cp1 = Cp1252;
-            string s = cp1.GetString(buf, 0, len);
+            bool paragraphMode = paras != null;
+            string s = Cp1252.GetString(buf, 0, len);
 
             var sb = new StringBuilder(len);
             int depth = 0;
@@ -73,7 +72,7 @@ namespace basictranscription_csharp
             // comes from table marks (\intbl, \itap, \cell, \row) and bullet
             // groups. Kinds: table cell / bullet / plain.
             bool inTable = false, bullet = false;
-            // Local function that closes the current paragraph. It is called only when keepI is
+            // Local function that closes the current paragraph. It is called only when paragraphMode is
             // true, so paras is never null here.
             void EndParagraph(bool cell)
             {
@@ -86,7 +85,7 @@ namespace basictranscription_csharp
                 bullet = false;
             }
             // Group scopes restore inTable at group end.
-            var scIt = new Stack<bool>();
+            var tableScopes = new Stack<bool>();
 
             while (i < s.Length)
             {
@@ -97,7 +96,7 @@ namespace basictranscription_csharp
                     depth++;
                     // Push on every '{' so each '}' pops the matching scope, including inside
                     // skipped groups.
-                    if (keepI) scIt.Push(inTable);
+                    if (paragraphMode) tableScopes.Push(inTable);
                     // The check needs s[i + 2] to exist, so a "{\" at the very end is not treated
                     // as a destination.
                     if (skipUntilDepth < 0 && i + 2 < s.Length && s[i + 1] == '\\')
@@ -116,7 +115,7 @@ namespace basictranscription_csharp
                             {
                                 skipUntilDepth = depth;
                             }
-                            else if (keepI && (kw == "pntext" || kw == "listtext"))
+                            else if (paragraphMode && (kw == "pntext" || kw == "listtext"))
                             {
                                 // List numbering/bullet text: drop it and mark
                                 // the paragraph as a bullet.
@@ -133,8 +132,8 @@ namespace basictranscription_csharp
                     // the same depth as its opening brace.
                     if (depth == skipUntilDepth) skipUntilDepth = -1;
                     depth--;
-                    if (keepI)
-                        if (scIt.Count > 0) inTable = scIt.Pop();
+                    if (paragraphMode)
+                        if (tableScopes.Count > 0) inTable = tableScopes.Pop();
                     i++;
                 }
                 else if (skipUntilDepth >= 0 && depth >= skipUntilDepth)
@@ -160,7 +159,7 @@ namespace basictranscription_csharp
                             if (val >= 0x20)
                             {
                                 byte[] oneByte = { (byte)val };
-                                sb.Append(cp1.GetString(oneByte));
+                                sb.Append(Cp1252.GetString(oneByte));
                             }
                             i += 3;
                         }
@@ -210,21 +209,21 @@ namespace basictranscription_csharp
                         // final whitespace collapse merges.
                         if (kw == "par")
                         {
-                            if (keepI) EndParagraph(false);
+                            if (paragraphMode) EndParagraph(false);
                             else sb.Append(' ');
                         }
-                        else if (kw == "line") sb.Append(keepI ? '\n' : ' ');
-                        else if (kw == "tab") sb.Append(keepI ? '\t' : ' ');
-                        else if (keepI && kw == "cell") EndParagraph(true);
-                        else if (keepI && kw == "row")
+                        else if (kw == "line") sb.Append(paragraphMode ? '\n' : ' ');
+                        else if (kw == "tab") sb.Append(paragraphMode ? '\t' : ' ');
+                        else if (paragraphMode && kw == "cell") EndParagraph(true);
+                        else if (paragraphMode && kw == "row")
                         {
                             // ends the last cell if it still holds text
                             if (sb.Length > 0) EndParagraph(true);
                         }
-                        else if (keepI && kw == "intbl") inTable = true;
-                        else if (keepI && kw == "pard") inTable = false;
+                        else if (paragraphMode && kw == "intbl") inTable = true;
+                        else if (paragraphMode && kw == "pard") inTable = false;
                         // \itapN: table nesting depth; N > 0 means inside a table
-                        else if (keepI && kw == "itap") inTable = param > 0;
+                        else if (paragraphMode && kw == "itap") inTable = param > 0;
                         else if (kw == "uc" && param.HasValue) uSkip = Math.Max(0, param.Value);
                         else if (kw == "u" && param.HasValue)
                         {
@@ -232,7 +231,7 @@ namespace basictranscription_csharp
                             var code = (char)(param.Value < 0 ? param.Value + 65536 : param.Value);
                             // private-use icon glyphs U+E000/U+E001 become a space in plain-text mode
                             bool icon = code == '\uE000' || code == '\uE001';
-                            sb.Append(icon && !keepI ? ' ' : code);
+                            sb.Append(icon && !paragraphMode ? ' ' : code);
                             // the \uc ANSI fallback is in the stream right after
                             // the escape - don't let it through as literal
                             // garbage. Stop at a delimiter so a real
@@ -261,7 +260,7 @@ namespace basictranscription_csharp
                 }
             }
 
-            if (keepI)
+            if (paragraphMode)
             {
                 if (sb.Length > 0) EndParagraph(false);
                 // In paragraph mode the result is the list, and the returned string is unused.

@@ -3,14 +3,6 @@ using System.Threading.Tasks;
 
 namespace basictranscription_csharp
 {
-    /// <summary>
-    /// Replaces a cloud transcription failure with a local Whisper retry.
-    /// Falls back only when cloud is the user's configured provider (so privacy is
-    /// never downgraded without consent), the local model is already downloaded,
-    /// and the error is not a too-short-audio error or a cancellation.
-    /// Cloud refusals (billing/auth/quota) still fall back, since the user's cloud
-    /// path is broken regardless.
-    /// </summary>
     public static class TranscriptionFallbackState
     {
         public static event Action? StateChanged;
@@ -38,6 +30,14 @@ namespace basictranscription_csharp
         }
     }
 
+    /// <summary>
+    /// Replaces a cloud transcription failure with a local Whisper retry.
+    /// Falls back only when cloud is the user's configured provider (so privacy is
+    /// never downgraded without consent), the local model is already downloaded,
+    /// and the error is not a too-short-audio error or a cancellation.
+    /// Cloud refusals (billing/auth/quota) still fall back, since the user's cloud
+    /// path is broken regardless.
+    /// </summary>
     public class FallbackTranscriptionService : ITranscriptionService
     {
         private readonly ITranscriptionService _primary;

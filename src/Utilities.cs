@@ -181,9 +181,9 @@ internal static class Utilities
     {
         try
         {
-            string current = Path.Combine(AppContext.BaseDirectory, "version.txt");
-            if (File.Exists(current))
-                return File.ReadAllText(current).Trim();
+            string versionFile = Path.Combine(AppContext.BaseDirectory, "version.txt");
+            if (File.Exists(versionFile))
+                return File.ReadAllText(versionFile).Trim();
         }
         catch { }
         return "1.0.0";
