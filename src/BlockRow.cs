@@ -2,7 +2,7 @@ using System;
 
 namespace basictranscription_csharp
 {
-    // ── Note model ──
+    // ── Block list row ──
     public sealed class BlockRow
     {
         public required EditorItem Note { get; init; }
@@ -17,7 +17,7 @@ namespace basictranscription_csharp
 
         /// <summary>
         /// Throws if TitlePath is empty, so every row needs at least one title; the last entry is
-        /// the section's own name.
+        /// the block's own name.
         /// </summary>
         public string Title => TitlePath[^1];
         /// <summary>

@@ -109,7 +109,7 @@ namespace basictranscription_csharp
 
             // Hanging paragraph (non-zero text-indent): the hang is dropped and the margin
             // moves in the same press.
-            bool hadHang = !(p.TextIndent == 0);
+            bool hadHang = p.TextIndent != 0;
             if (hadHang)
                 p.TextIndent = 0; // remove the hang so the new indent lands where the caret sits
             // A change under 0.01 counts as none, to absorb floating-point noise.

@@ -9,7 +9,7 @@ public static class HierarchyService
     /// True when the file lies in the Trash or in the cloud cache of other computers' notes, so a
     /// save folder pointed at one of them does not list the copies as this computer's notes.
     /// </summary>
-    public static bool CopyFolderFor(string path)
+    public static bool IsInCopyFolder(string path)
     {
         string dir = Path.GetFullPath(Path.GetDirectoryName(path) ?? "");
         string cache = Path.GetFullPath(Path.Combine(ConfigManager.LocalDataDir, "cloud-cache"));

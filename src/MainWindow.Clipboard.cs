@@ -104,7 +104,7 @@ namespace basictranscription_csharp
         {
             int n = 0;
             foreach (Paragraph p in NoteBlocks.AllParagraphs(doc.Blocks))
-                if (GetParagraphStyle(p) != 0 && NoteBlocks.TextOf(p).Trim().Length > 0) n++;
+                if (GetParagraphStyle(p) != TextStyle.Body && NoteBlocks.TextOf(p).Trim().Length > 0) n++;
             foreach (BlockUIContainer pill in NoteBlocks.EnumeratePills(doc.Blocks))
                 if (NoteBlocks.IsPill(pill, out var sub)) n += CountHeadings(sub.Doc);
             return n;
@@ -567,7 +567,7 @@ namespace basictranscription_csharp
             var doc = CurrentPage;
             // Paragraphs are scanned first so that a paste without markers does not open an undo
             // unit.
-            bool marked = NoteBlocks.AllParagraphs(doc.Blocks).Any(p => { var s = NoteBlocks.TextOf(p); return s.IndexOf('\uE000') >= 0 || s.IndexOf('\uE001') >= 0; });
+            bool marked = NoteBlocks.AllParagraphs(doc.Blocks).Any(p => { var s = NoteBlocks.TextOf(p); return s.IndexOf(NoteBlocks.StartMarker) >= 0 || s.IndexOf(NoteBlocks.EndMarker) >= 0; });
             if (!marked) return false;
             EditorTextBox.BeginChange();
             try { return NoteBlocks.FoldMarkers(doc); }
@@ -609,7 +609,7 @@ namespace basictranscription_csharp
             {
                 // A block with nothing after it at the end of a page has no insertion position
                 // behind it until the invariants add one.
-                if (block.NextBlock == null && block.Parent is FlowDocument sub) NoteBlocks.EnsurePageInvariants(sub);
+                if (block.NextBlock == null && block.Parent is FlowDocument page) NoteBlocks.EnsurePageInvariants(page);
                 var after = block.ElementEnd.GetInsertionPosition(LogicalDirection.Forward);
                 EditorTextBox.Selection.Select(after, after);
             }

@@ -70,10 +70,7 @@ public partial class MainWindow : Window
     // ── Preview cache ──
     // Keyed case-insensitively on the path.
     private static readonly ConcurrentDictionary<string, (long Length, string Preview)> _previewCache = new(StringComparer.OrdinalIgnoreCase);
-    /// <summary>
-    /// Not readonly, so the log path can be pointed elsewhere at run time.
-    /// </summary>
-    private static string _saveGuardLogPath = Path.Combine(
+    private static readonly string _saveGuardLogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.Desktop),
         "basictranscription_crash.log");
 

@@ -27,7 +27,7 @@ namespace basictranscription_csharp
         /// computer, note key) pair rather than by reference. The open note is then pointed at its
         /// new instance. If that note is gone, currentItem keeps the old object.
         /// </summary>
-        void RebindOpenNote(HashSet<(string station, string key)> selectedIds)
+        void RebindOpenNote(HashSet<(string computerId, string noteKey)> selectedIds)
         {
             foreach (var item in items)
                 item.IsSelected = selectedIds.Contains((item.OriginComputerId, item.NoteKey));
@@ -521,13 +521,13 @@ namespace basictranscription_csharp
             var savedStart = sel.Start;
             var savedEnd = sel.End;
 
-            var (s, x) = ParagraphScopedSelection();
+            var (start, end) = ParagraphScopedSelection();
 
             var affected = new List<(Paragraph para, TextStyle style)>();
             foreach (var p in EnumerateParagraphs(EditorTextBox.Document.Blocks).ToList())
             {
-                if (p.ContentEnd.CompareTo(s) <= 0) continue;
-                if (p.ContentStart.CompareTo(x) >= 0) break;
+                if (p.ContentEnd.CompareTo(start) <= 0) continue;
+                if (p.ContentStart.CompareTo(end) >= 0) break;
                 affected.Add((p, GetParagraphStyle(p)));
             }
 
@@ -543,7 +543,7 @@ namespace basictranscription_csharp
                 // They are restored before ApplyStyleToParagraph, which reads the indent back
                 // through IndentOf.
                 var indents = affected.Select(t => EditorIndent.IndentOf(t.para)).ToList();
-                new TextRange(s, x).ClearAllProperties();
+                new TextRange(start, end).ClearAllProperties();
                 for (int k = 0; k < affected.Count; k++)
                 {
                     var (para, style) = affected[k];

@@ -21,11 +21,8 @@ namespace basictranscription_csharp
     {
         private void EditorTextBox_PreviewKeyDown(object sender, KeyEventArgs e)
         {
-            // ctrlOnly is true whenever Control is down, whatever else is held. ctrlShift is true
-            // whenever Shift is down, with or without Control. The checks below that need both
-            // keys test ctrlOnly as well.
-            bool ctrlOnly = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
-            bool ctrlShift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
+            bool ctrl = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
+            bool shift = (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift;
 
             HideNotice();
             // An armed delete confirmation survives Back, Delete and lone modifier presses, so a
@@ -35,7 +32,7 @@ namespace basictranscription_csharp
 
             // Block keys get the first look. When they take the key, none of the handling below
             // runs, not even the toolbar hide or linkify.
-            if (HandleBlockKeys(e, ctrlOnly, ctrlShift)) return;
+            if (HandleBlockKeys(e, ctrl, shift)) return;
 
             if (e.Key == Key.Enter || e.Key == Key.Delete || e.Key == Key.Back)
                 HideSelectionToolbar();
@@ -47,19 +44,19 @@ namespace basictranscription_csharp
 
             // Tab without Control never reaches the editor. It always indents, and the Shift state
             // is passed through.
-            if (e.Key == Key.Tab && !ctrlOnly)
+            if (e.Key == Key.Tab && !ctrl)
             {
-                IndentLines(ctrlShift);
+                IndentLines(shift);
                 e.Handled = true;
                 return;
             }
 
-            if (e.Key == Key.Return && !ctrlOnly)
+            if (e.Key == Key.Return && !ctrl)
             {
                 // Shift+Enter, or Enter with either selection edge inside a hyperlink, bypasses
                 // the editor's own Enter. A selection is deleted first so the break replaces it.
                 // All of this sits in one change block, so undo treats it as one step.
-                if (ctrlShift || DocLinks.HyperlinkAt(EditorTextBox.Selection.Start) != null || DocLinks.HyperlinkAt(EditorTextBox.Selection.End) != null)
+                if (shift || DocLinks.HyperlinkAt(EditorTextBox.Selection.Start) != null || DocLinks.HyperlinkAt(EditorTextBox.Selection.End) != null)
                 {
                     EditorTextBox.BeginChange();
                     try
@@ -79,21 +76,21 @@ namespace basictranscription_csharp
                 }
             }
             
-            if (ctrlOnly && ctrlShift && e.Key == Key.V)
+            if (ctrl && shift && e.Key == Key.V)
             {
                 PastePlain_Click(sender, e);
                 e.Handled = true;
                 return;
             }
 
-            if (ctrlOnly && ctrlShift && e.Key == Key.H)
+            if (ctrl && shift && e.Key == Key.H)
             {
                 ToggleHighlight();
                 e.Handled = true;
                 return;
             }
 
-            if (ctrlOnly && e.Key == Key.Space)
+            if (ctrl && e.Key == Key.Space)
             {
                 ClearFormatting_Click(sender, e);
                 e.Handled = true;

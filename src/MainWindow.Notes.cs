@@ -226,7 +226,7 @@ namespace basictranscription_csharp
                     foreach (var (path, _) in LocalNotes.Scan(folder))
                     {
                         // Copy folders are skipped, so they never show up as notes.
-                        if (HierarchyService.CopyFolderFor(path)) continue;
+                        if (HierarchyService.IsInCopyFolder(path)) continue;
                         var fileInfo = new FileInfo(path);
                         // A file can disappear between the scan and this check. It is skipped
                         // rather than listed with no data.
@@ -856,7 +856,7 @@ namespace basictranscription_csharp
 
                     // The preview keeps the first 200 characters and adds "..." when the text is
                     // longer. A 250-character note shows 200 characters followed by "...".
-                    savingItem.TranscriptPreview = plainText.Length > 200 ? plainText.Substring(0, 200) + "..." : plainText;
+                    savingItem.TranscriptPreview = plainText.Length > ConfigManager.PreviewChars ? plainText.Substring(0, ConfigManager.PreviewChars) + "..." : plainText;
 
                     // The hash is updated only if this note is still the open one. Queued writes
                     // for other notes leave it alone.

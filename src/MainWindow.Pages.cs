@@ -155,7 +155,7 @@ public partial class MainWindow
         {
             Text = "›",
             Foreground = new SolidColorBrush(Color.FromRgb(0x44, 0x44, 0x44)),
-            FontSize = IndexChipHalfHeight,
+            FontSize = 14,
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(2, -2, 4, 0),
         });
@@ -217,7 +217,7 @@ public partial class MainWindow
     /// </summary>
     private void MakeBlockFromSelection()
     {
-        if (PageIsCovered) return;  // covered by a page — close pages first
+        if (PageIsCovered) return;  // the Blocks panel covers the page
         CommitRename();
         HideSelectionToolbar();
         var doc = CurrentPage;

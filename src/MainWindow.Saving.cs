@@ -95,13 +95,13 @@ namespace basictranscription_csharp
                 {
                     // Only while the root note itself is showing.
                     if (!ReferenceEquals(EditorTextBox.Document, _rootDoc)) return;
-                    scroll = (double)(GetEditorScrollViewer()?.VerticalOffset ?? 0);
+                    scroll = GetEditorScrollViewer()?.VerticalOffset ?? 0;
                     cursor = EditorTextBox.Selection.Start;
                 }
-                // The pill is described relative to the root document, even when the cursor came
-                // from a sub-page frame.
-                var whichPill = NoteLocations.Describe(_rootDoc, cursor);
-                NoteLocations.Remember(ItemKey(item), scroll, whichPill.Item1, whichPill.Item2);
+                // The caret's place is described relative to the root document, even when the
+                // cursor came from a sub-page frame.
+                var place = NoteLocations.Describe(_rootDoc, cursor);
+                NoteLocations.Remember(ItemKey(item), scroll, place.Para, place.Offset);
             }
             catch { }
         }
@@ -131,8 +131,7 @@ namespace basictranscription_csharp
 
             try
             {
-                var log = _saveGuardLogPath;
-                File.AppendAllText(log, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Save guard ({doing}): refused to write the page of " +
+                File.AppendAllText(_saveGuardLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] Save guard ({doing}): refused to write the page of " +
                     $"'{_rootDocOwner ?? "no note"}' into '{(target == null ? "no note" : ItemKey(target))}'" +
                     (owner != null ? "; saved into its own note instead" : "; not saved") + Environment.NewLine);
             }
@@ -168,7 +167,7 @@ namespace basictranscription_csharp
         {
             while (_pendingWrites.Count > 0)
             {
-                var (item, path, bytes, markdown) = _pendingWrites.Dequeue();
+                var (item, path, bytes, plain) = _pendingWrites.Dequeue();
                 // A note deleted after its write was queued must not be recreated by that write.
                 if (_deletedNotePaths.Contains(path)) continue;
                 try

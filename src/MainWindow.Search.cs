@@ -393,8 +393,7 @@ namespace basictranscription_csharp
         {
             if (index < 0 || index >= _matches.Count) return;
             _currentMatch = index;
-            var match = _matches[index];
-            var target = match.Start;
+            var target = _matches[index].Start;
             try
             {
                 EditorTextBox.CaretPosition = target;
@@ -418,7 +417,7 @@ namespace basictranscription_csharp
                 sv.ScrollToVerticalOffset(Math.Max(0, sv.VerticalOffset + rect.Top - viewport / 3));
         }
 
-        // No text match this page, but browser blocks do contain the text — reveal the first such block
+        // No text match this page, but blocks on this page do contain the text — reveal the first such block
         private void FlashBlocksWithHits()
         {
             foreach (var c in NoteBlocks.EnumeratePills(CurrentPage.Blocks))

@@ -49,7 +49,7 @@ namespace basictranscription_csharp
         // switching pages disarms first.
         bool _deleteArmed;
         DispatcherTimer _confirmTimer;
-        DispatcherTimer _overlayTimer;             // throttles live refreshes (caret / selection-band) during typing & scroll
+        DispatcherTimer _overlayTimer;             // debounces overlay refreshes (index lane, search marks, format bar) during typing & scroll
 
         // --- Floating selection toolbar ---
         DispatcherTimer _selectionToolbarTimer;
@@ -66,11 +66,11 @@ namespace basictranscription_csharp
 
         // Search results are only materialised up to this cap.
         const int MaxPageMatches = 1500;
-        int _matchesInBlocks;            // how many items in the open note live inside collapsed pill content
+        int _matchesInBlocks;            // how many search matches on the page lie inside pills
 
         // --- Search ----------------------------------------------------
         DispatcherTimer _searchDebounce;
-        HashSet<string>? _listMatchKeys;   // per-line note matches (the directory list), by stable line identity; null = no filter
+        HashSet<string>? _listMatchKeys;   // ItemKeys of the notes that match the list search; null = no filter
         long _listSearchGen = 0;
 
         DispatcherTimer saveTimer;
@@ -78,7 +78,7 @@ namespace basictranscription_csharp
         bool isInternalChange = false;
         bool isSaving = false;
         bool saveQueued = false;
-        readonly DispatcherTimer _saveDimTimer;     // pending / in-flight cloud write → dim the save hint
+        readonly DispatcherTimer _saveDimTimer;     // dims the "Saved" hint 2 s after a save
 
         // --- Drag to select text ---
         private bool _selectingFromPadding = false;
@@ -96,11 +96,10 @@ namespace basictranscription_csharp
         EditorItem _dragCandidate;
         InsertionAdorner _insertionAdorner;
         UIElement _insertionTarget;
-        bool _pulseOnNextSelect;   // a cloud-graduation refresh reselects the graduated note; it lands with a ripple
+        bool _pulseOnNextSelect;   // a newly created note lands with a ripple when it is selected
 
-        // BackgroundSync reports new cloud notes on a boundary — but Refresh() reloads only the already-
-        // visible selection, so the fresh entry would silently sit unread. After the refresh applies, bring
-        // in the newest one, quietly: no discard prompt, no stolen caret, softly focused in the list.
+        // A cloud list refresh that arrives while the window is hidden, a save is pending or running,
+        // or an explicit select is in progress is deferred; this flag replays it once that clears.
         bool _cloudRefreshPending;
 
         // --- Fast note switching ---------------------------------------------------------
@@ -536,8 +535,8 @@ namespace basictranscription_csharp
 
                 if (pill == null || !NoteBlocks.IsPill(pill, out SubPage sub)) return false;
 
-                // NaN is passed as the scroll value, which appears to leave the scroll position to
-                // OpenPill.
+                // NaN is stored as the parent scroll, so stepping back up reveals the pill instead
+                // of restoring an offset.
                 OpenPill(pill, double.NaN);
                 page = sub.Doc;
             }

@@ -88,7 +88,7 @@ public sealed class PillView : FrameworkElement
         stack.Children.Add(_meta);
         stack.Children.Add(_hitBadge);
         stack.Children.Add(chevron);
-        var root = new Border
+        _root = new Border
         {
             CornerRadius = new CornerRadius(18),
             BorderThickness = new Thickness(1),
@@ -96,7 +96,6 @@ public sealed class PillView : FrameworkElement
             Child = stack,
             SnapsToDevicePixels = true,
         };
-        _root = root;
         AddVisualChild(_root);
         ApplyLook();
         // Text depends on the host BlockUIContainer's Tag, which is only reachable once the pill

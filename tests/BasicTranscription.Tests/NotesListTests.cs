@@ -57,9 +57,9 @@ public class NotesListTests
         Assert.Equal(["b", "a"], names);
         Assert.Equal(("pc", "b"), MonkPaths.Origin(Path.Combine(dir, "b.txt"), "pc"));
         // A save folder that is the Trash or the cloud cache holds copies, not this computer's notes.
-        Assert.False(HierarchyService.CopyFolderFor(Path.Combine(dir, "b.txt")));
-        Assert.True(HierarchyService.CopyFolderFor(Path.Combine(NoteTrash.TrashDir, "gone.txt")));
-        Assert.True(HierarchyService.CopyFolderFor(CloudSyncService.CachePathFor("pc-2", "n")));
+        Assert.False(HierarchyService.IsInCopyFolder(Path.Combine(dir, "b.txt")));
+        Assert.True(HierarchyService.IsInCopyFolder(Path.Combine(NoteTrash.TrashDir, "gone.txt")));
+        Assert.True(HierarchyService.IsInCopyFolder(CloudSyncService.CachePathFor("pc-2", "n")));
     }
 
     [Fact]
