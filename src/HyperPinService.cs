@@ -51,14 +51,14 @@ namespace basictranscription_csharp
 
             try
             {
-                string my = ConfigManager.ComputerId;
+                string myComputerId = ConfigManager.ComputerId;
                 foreach (var r in CloudSyncService.GetRemoteNotes())
                 {
                     if (!r.HyperPinned) continue;
                     if (r.DeletedAt.HasValue) continue;
                     // Remote notes are skipped when unpinned, soft-deleted, or from this computer,
                     // since this computer's own notes are already in the local list.
-                    if (r.ComputerId == my) continue;
+                    if (r.ComputerId == myComputerId) continue;
                     // Remote notes open from a local cached copy, so every remote entry has a file
                     // path like a local one.
                     string cached = CloudSyncService.EnsureCached(r.ComputerId, r.NoteKey);
@@ -197,8 +197,8 @@ namespace basictranscription_csharp
                 Directory.CreateDirectory(dir);
                 // The millisecond timestamp gives each new note a unique name ordered by creation
                 // time.
-                string safe = $"Recording-{DateTimeOffset.Now.ToUnixTimeMilliseconds()}.txt";
-                string txt = Path.Combine(dir, safe);
+                string fileName = $"Recording-{DateTimeOffset.Now.ToUnixTimeMilliseconds()}.txt";
+                string txt = Path.Combine(dir, fileName);
 
                 // Create the blank file
                 File.WriteAllText(txt, "");
@@ -217,10 +217,10 @@ namespace basictranscription_csharp
                 var saved = PinManager.GetLayout(txt);
                 if (saved.HasValue)
                 {
-                    note.Left = saved.Value.Item1;
-                    note.Top = saved.Value.Item2;
-                    note.Width = saved.Value.Item3;
-                    note.Height = saved.Value.Item4;
+                    note.Left = saved.Value.X;
+                    note.Top = saved.Value.Y;
+                    note.Width = saved.Value.W;
+                    note.Height = saved.Value.H;
                 }
                 else if (_stack != null)
                 {

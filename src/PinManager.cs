@@ -45,21 +45,21 @@ public static class PinManager
             return;
         }
         // Only the marker's existence counts; it is written empty and its contents are never read.
-        string gate = txtPath + ".pinned";
+        string markerPath = txtPath + ".pinned";
         try
         {
             if (pinned)
             {
                 // Skipping the write when the marker already exists keeps pinning idempotent and
                 // leaves the file untouched.
-                if (!File.Exists(gate))
+                if (!File.Exists(markerPath))
                 {
-                    File.WriteAllBytes(gate, []);
+                    File.WriteAllBytes(markerPath, []);
                 }
             }
-            else if (File.Exists(gate))
+            else if (File.Exists(markerPath))
             {
-                File.Delete(gate);
+                File.Delete(markerPath);
             }
         }
         catch
@@ -108,23 +108,23 @@ public static class PinManager
         {
             return;
         }
-        string gate = txtPath + ".hyperpinned";
+        string markerPath = txtPath + ".hyperpinned";
         try
         {
             if (pinned)
             {
-                if (!File.Exists(gate))
+                if (!File.Exists(markerPath))
                 {
-                    File.WriteAllBytes(gate, []);
+                    File.WriteAllBytes(markerPath, []);
                 }
                 // Sets the plain pin even when the hyper-pin marker already existed, so a
                 // hyper-pinned item whose .pinned was removed gets it back.
                 SetPinned(txtPath, true);
             }
-            else if (File.Exists(gate))
+            else if (File.Exists(markerPath))
             {
                 // The .pinned marker stays, so un-hyper-pinning leaves the item still pinned.
-                File.Delete(gate);
+                File.Delete(markerPath);
             }
         }
         catch
@@ -284,14 +284,14 @@ public static class PinManager
     {
         try
         {
-            string gate = txtPath + ".layout";
-            if (!File.Exists(gate))
+            string layoutPath = txtPath + ".layout";
+            if (!File.Exists(layoutPath))
             {
                 return null;
             }
             // Expects exactly four InvariantCulture numbers, e.g. "100|200|640|480"; any other
             // count gives null rather than a partial layout.
-            string[] parts = File.ReadAllText(gate).Trim().Split('|');
+            string[] parts = File.ReadAllText(layoutPath).Trim().Split('|');
             if (parts.Length != 4)
             {
                 return null;
@@ -321,10 +321,10 @@ public static class PinManager
     {
         try
         {
-            string gate = txtPath + ".layout";
+            string layoutPath = txtPath + ".layout";
             // Trimmed the same way GetLayout trims, so a raw copy and a parsed read see the same
             // text.
-            return File.Exists(gate) ? File.ReadAllText(gate).Trim() : null;
+            return File.Exists(layoutPath) ? File.ReadAllText(layoutPath).Trim() : null;
         }
         catch
         {
@@ -342,18 +342,18 @@ public static class PinManager
     {
         try
         {
-            string gate = txtPath + ".layout";
+            string layoutPath = txtPath + ".layout";
             // A blank layout removes the file instead of writing an empty one that GetLayout would
             // reject anyway.
             if (string.IsNullOrWhiteSpace(layout))
             {
-                if (File.Exists(gate))
+                if (File.Exists(layoutPath))
                 {
-                    File.Delete(gate);
+                    File.Delete(layoutPath);
                 }
                 return;
             }
-            File.WriteAllText(gate, layout);
+            File.WriteAllText(layoutPath, layout);
         }
         catch
         {

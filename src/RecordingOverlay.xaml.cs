@@ -35,7 +35,7 @@ namespace basictranscription_csharp
         public RecordingOverlay()
         {
             InitializeComponent();
-            Left = -10000; // pre-move off-screen so layout is hidden until SourceInitialized places it
+            Left = -10000; // pre-move off-screen so layout is hidden until Loaded places it
             Top  = -10000;
 
             // 8 bars for the Live visualization — kept as a direct reference so

@@ -29,8 +29,8 @@ public partial class SettingsWindow : Window
         Select(ModelBox, LocalWhisperTranscriptionService.SelectedModel.Id);
         ShowModelStatus();
 
-        HotkeyBox.Text = TutorialWindow.Keys(ConfigManager.HotkeyModifiers, ConfigManager.HotkeyKey);
-        EditorHotkeyBox.Text = TutorialWindow.Keys(ConfigManager.EditorHotkeyModifiers, ConfigManager.EditorHotkeyKey);
+        HotkeyBox.Text = TutorialWindow.FormatHotkey(ConfigManager.HotkeyModifiers, ConfigManager.HotkeyKey);
+        EditorHotkeyBox.Text = TutorialWindow.FormatHotkey(ConfigManager.EditorHotkeyModifiers, ConfigManager.EditorHotkeyKey);
         MouseChordBox.IsChecked = ConfigManager.MouseChordEnabled;
         Select(AudioSourceBox, ConfigManager.AudioSource);
         LiveTranscriptionBox.IsChecked = ConfigManager.LiveTranscription;
@@ -199,7 +199,7 @@ public partial class SettingsWindow : Window
             ConfigManager.EditorHotkeyModifiers = modifiers;
             ConfigManager.EditorHotkeyKey = keyName;
         }
-        ((TextBox)sender).Text = TutorialWindow.Keys(modifiers, keyName);
+        ((TextBox)sender).Text = TutorialWindow.FormatHotkey(modifiers, keyName);
         ConfigManager.Save();
         TheApp.ReRegisterHotkey();
     }

@@ -201,8 +201,8 @@ public partial class TranscriptCards : Window
         stack.Children.Add(editRow);
         // The fresh learn, offered to be undone — shown only while this card's
         // own editor is closed.
-        if (_learned is { } L && L.Card == card && !editing)
-            stack.Children.Add(BuildLearnedRow(L.Added));
+        if (_learned is { } learned && learned.Card == card && !editing)
+            stack.Children.Add(BuildLearnedRow(learned.Added));
         stack.Children.Add(footer);
 
         // The body's Tag carries the edit row so its click handler can show the row without
@@ -379,12 +379,12 @@ public partial class TranscriptCards : Window
             chip.MouseLeftButtonUp += (_, _) =>
             {
                 WordFixes.Remove(word);
-                if (_learned is { } L)
+                if (_learned is { } learned)
                 {
                     // This changes the list stored in _learned in place. When the last word is
                     // removed, the whole row goes away.
-                    L.Added.Remove(word);
-                    if (L.Added.Count == 0) _learned = null;
+                    learned.Added.Remove(word);
+                    if (learned.Added.Count == 0) _learned = null;
                 }
                 Refresh(scrollToNewest: false);
             };

@@ -9,14 +9,14 @@ public partial class TutorialWindow : Window
     {
         InitializeComponent();
 
-        string key = Keys(ConfigManager.HotkeyModifiers, ConfigManager.HotkeyKey);
+        string key = FormatHotkey(ConfigManager.HotkeyModifiers, ConfigManager.HotkeyKey);
         HeroKey.Text = key;
         HoldKey.Text = "Hold " + key;
         PromptKey.Text = "Select, " + key;
-        EditorKey.Text = Keys(ConfigManager.EditorHotkeyModifiers, ConfigManager.EditorHotkeyKey);
+        EditorKey.Text = FormatHotkey(ConfigManager.EditorHotkeyModifiers, ConfigManager.EditorHotkeyKey);
     }
 
-    internal static string Keys(string modifiers, string key)
+    internal static string FormatHotkey(string modifiers, string key)
     {
         string keys = modifiers.Replace("Control", "Ctrl")
                                .Replace("Windows", "Win")
