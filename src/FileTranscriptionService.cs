@@ -14,7 +14,7 @@ namespace basictranscription_csharp
     public class FileTranscriptionService
     {
         private static readonly TimeSpan ChunkDuration = TimeSpan.FromMinutes(3);
-        private static readonly WaveFormat TargetFormat = new WaveFormat(16000, 16, 1);
+        private static readonly WaveFormat TargetFormat = new WaveFormat(AudioRecorder.SampleRate, AudioRecorder.BitsPerSample, 1);
         private const int WavHeaderBytes = 44;
 
         public delegate void ProgressCallback(int currentChunk, int totalChunks, string status);

@@ -22,12 +22,12 @@ namespace basictranscription_csharp
                 w.Write(16);            // fmt chunk size
                 w.Write((short)1);      // PCM
                 w.Write((short)1);      // mono
-                w.Write(16000);         // sample rate
+                w.Write(AudioRecorder.SampleRate); // sample rate
                 // Byte rate is 16000 samples × 2 bytes × 1 channel. Block align is 2 bytes per
                 // mono 16-bit frame.
                 w.Write(32000);         // byte rate
                 w.Write((short)2);      // block align
-                w.Write((short)16);     // bits per sample
+                w.Write((short)AudioRecorder.BitsPerSample); // bits per sample
                 w.Write(Encoding.ASCII.GetBytes("data"));
                 w.Write(count);
                 w.Write(pcm, 0, count);
